@@ -1,20 +1,6 @@
 namespace SheetCore.Core
 {
     /// <summary>
-    /// Empty is value zero, so an uninitialised InputKind reads as Empty.
-    /// </summary>
-    public enum InputKind
-    {
-        Empty,
-        Text,
-        Number,
-        Boolean,
-        DateTime,
-        TimeSpan,
-        Formula
-    }
-
-    /// <summary>
     /// General and Top are the zero values, hence the defaults of fresh fields.
     /// </summary>
     public enum HAlign { General, Left, Center, Right, Fill, Justify, CenterAcross }

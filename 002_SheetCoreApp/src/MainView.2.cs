@@ -76,7 +76,7 @@ public sealed partial class MainView : UserControl
         {
             // Display glyphs map to the ASCII operators that are actually inserted.
             var insert = t switch { "−" => "-", "×" => "*", "÷" => "/", _ => t };
-            var b = UiKit.TextTool(t, $"„{insert}“ einfügen", () => GridView.InsertText(insert), size: 17);
+            var b = UiKit.TextTool(t, $"„{insert}“ einfügen", () => GridView.InsertText(insert), fontSize: 17);
             // Not focusable, so a tap keeps keyboard focus in the cell being edited.
             b.Focusable = false;
             strip.Children.Add(b);
@@ -85,7 +85,7 @@ public sealed partial class MainView : UserControl
             size: 16, weight: FontWeight.SemiBold);
         abs.Focusable = false;
         strip.Children.Add(abs);
-        var auto = UiKit.TextTool("Σ", "AutoSumme", () => InsertAggregate("SUM"), size: 17);
+        var auto = UiKit.TextTool("Σ", "AutoSumme", () => InsertAggregate("SUM"), fontSize: 17);
         auto.Focusable = false;
         strip.Children.Add(auto);
 

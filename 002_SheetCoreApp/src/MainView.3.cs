@@ -11,7 +11,6 @@ using Material.Icons;
 using Peldevio.Ui;
 using SheetCore.App.Controls;
 using SheetCore.App.Dialogs;
-using SheetCore.App.Printing;
 using SheetCore.App.Services;
 using SheetCore.Core;
 
@@ -137,6 +136,27 @@ public sealed partial class MainView : UserControl
             1 => true,
             _ => false,
         };
+    }
+
+    private bool _closeConfirmed;
+
+    /// <summary>Schließen des Fensters: bei ungespeicherten Änderungen erst fragen, dann erneut schließen.</summary>
+    private async void OnWindowClosing(object? sender, WindowClosingEventArgs e)
+    {
+        if (_closeConfirmed || sender is not Window window) return;
+        e.Cancel = true;
+        if (!await ConfirmDiscardAsync()) return;
+        _closeConfirmed = true;
+        window.Close();
+    }
+
+    /// <summary>Aktualisiert die Oberfläche auf dem UI-Thread; ein Fehler darin erscheint mit
+    /// <paramref name="label"/> in der Statuszeile, statt die Anwendung zu beenden.</summary>
+    private void RunOnUi(string label, Action action)
+    {
+        if (!Dispatcher.UIThread.CheckAccess()) { Dispatcher.UIThread.Post(() => RunOnUi(label, action)); return; }
+        try { action(); }
+        catch (Exception ex) { StatusText.Text = label + ": " + ex.Message; }
     }
 
     // ----------------------- Befehle: Datei -----------------------
@@ -369,7 +389,7 @@ public sealed partial class MainView : UserControl
 
     private void OnDrop(object? sender, DragEventArgs e)
     {
-        var files = e.Data.GetFiles()?.OfType<IStorageFile>().ToList();
+        var files = e.DataTransfer.TryGetFiles()?.OfType<IStorageFile>().ToList();
         if (files is null || files.Count == 0) return;
 
         // The first file with a supported extension is preferred. Otherwise the first file is
@@ -420,10 +440,10 @@ public sealed partial class MainView : UserControl
         Command(MaterialIconKind.FileImportOutline, "CSV öffnen …", "Trennzeichen und Kodierung werden erkannt", () => _ = OpenAsync(csvOnly: true));
         Command(MaterialIconKind.FileExportOutline, "Blatt als CSV …", GridView.Sheet?.Name, () => _ = ExportCsvAsync());
         commands.Children.Add(Spacer());
-        Command(MaterialIconKind.Update, "Nach Updates suchen", "Aktuelle Version: " + UpdateService.DisplayVersion, () => _ = CheckForUpdatesAsync());
+        Command(MaterialIconKind.Update, "Nach Updates suchen", "Aktuelle Version: " + UpdateService.DisplayVersion, () => _ = CheckUpdatesAsync(manual: true));
         if (!_mobile)
-            Command(MaterialIconKind.KeyboardOutline, "Tastenkürzel", null, ShowShortcuts);
-        Command(MaterialIconKind.InformationOutline, "Über SheetCore", null, ShowAbout);
+            Command(MaterialIconKind.KeyboardOutline, "Tastenkürzel", null, () => _ = ShowShortcutsAsync());
+        Command(MaterialIconKind.InformationOutline, "Über SheetCore", null, () => _ = ShowAboutAsync());
         if (!_mobile)
             Command(MaterialIconKind.ExitToApp, "Beenden", null, () => _ = QuitAsync());
 

@@ -145,8 +145,8 @@ public sealed partial class MainView : UserControl
         AlignBottomButton = Ui.Toggle(MaterialIconKind.FormatAlignBottom, "Unten ausrichten", () => OnVAlign("Bottom"));
         WrapButton = Ui.Toggle(MaterialIconKind.Wrap, "Zeilenumbruch", OnWrap);
         var merge = Menu(MaterialIconKind.TableMergeCells, "Verbinden", null,
-            ("Verbinden und zentrieren", () => MergeAsync(centerSelection: true)),
-            ("Zellen verbinden", () => MergeAsync(centerSelection: false)),
+            ("Verbinden und zentrieren", () => MergeAsync(center: true)),
+            ("Zellen verbinden", () => MergeAsync(center: false)),
             ("Zellverbund aufheben", OnUnmerge));
         var align = Strip(
             AlignLeftButton, AlignCenterButton, AlignRightButton, AlignTopButton, AlignMiddleButton, AlignBottomButton, WrapButton, merge,
@@ -183,7 +183,7 @@ public sealed partial class MainView : UserControl
             // This is the compact counterpart of the custom entry and opens the format dialog
             // instead.
             numberMenu.Add(("Benutzerdefiniert …", () => FormatCellsAsync(0)));
-            number.Children.Add(Menu(MaterialIconKind.NumericBox, "Zahlenformat", null, numberMenu.ToArray()));
+            number.Children.Add(Menu(MaterialIconKind.Numeric, "Zahlenformat", null, numberMenu.ToArray()));
         }
         // This format code is fixed to euro, with grouping and two decimals, whatever the system
         // currency is.

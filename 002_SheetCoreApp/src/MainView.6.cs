@@ -46,7 +46,7 @@ public sealed partial class MainView
 
         StackPanel csv = Strip(
             UiKit.Tool(MaterialIconKind.FileDelimited, "CSV-Datei als neue Mappe öffnen",
-                () => OpenAsync(asCsv: true), text ? "CSV öffnen" : null),
+                () => OpenAsync(csvOnly: true), text ? "CSV öffnen" : null),
             UiKit.Tool(MaterialIconKind.FileExport, "Aktuelles Blatt als CSV speichern",
                 () => ExportCsvAsync(), text ? "Als CSV" : null));
 
@@ -71,7 +71,7 @@ public sealed partial class MainView
             ("Fixierung aufheben", OnUnfreeze));
 
         GridLinesToggle = UiKit.Toggle(MaterialIconKind.BorderAll, "Gitternetzlinien", OnToggleGridLines, text ? "Gitter" : null);
-        ShowFormulasToggle = UiKit.Toggle(MaterialIconKind.Formula, "Formeln statt Ergebnisse anzeigen (Strg+#)", OnToggleShowFormulas, text ? "Formeln" : null);
+        ShowFormulasToggle = UiKit.Toggle(MaterialIconKind.FunctionVariant, "Formeln statt Ergebnisse anzeigen (Strg+#)", OnToggleShowFormulas, text ? "Formeln" : null);
 
         StackPanel grid = Strip(freeze, GridLinesToggle, ShowFormulasToggle);
 
@@ -86,7 +86,7 @@ public sealed partial class MainView
         StackPanel grids = Strip(GridDarkToggle, GridPaperToggle);
 
         // UI-Design umschalten: Neon oder schlichter Dark Mode.
-        UiNeonToggle = UiKit.Toggle(MaterialIconKind.Neon, "Neon-Design", () => SwitchUiTheme("Neon"), text ? "Neon" : null);
+        UiNeonToggle = UiKit.Toggle(MaterialIconKind.LightbulbOn, "Neon-Design", () => SwitchUiTheme("Neon"), text ? "Neon" : null);
         UiDarkToggle = UiKit.Toggle(MaterialIconKind.WeatherNight, "Schlichter Dark Mode", () => SwitchUiTheme("Dark"), text ? "Dark" : null);
         StackPanel theme = Strip(UiNeonToggle, UiDarkToggle);
 
@@ -469,7 +469,7 @@ public sealed partial class MainView
         int index = doc.Sheets.IndexOf(sheet);
         // Kopierzustand hängt am Blatt: nach seinem Entfernen würde die nächste Einfügung ins Leere gehen –
         // die Kopie vorher verwerfen.
-        if (_clipboard?.SourceSheet == sheet) { _clipboard = null; GridView.SetCopyMarquee(null); }
+        if (_clipboard?.SourceSheet == sheet) { _clipboard = null; GridView.SetCopyMarquee(null, null); }
         Run(() =>
         {
             doc.DeleteSheet(sheet);

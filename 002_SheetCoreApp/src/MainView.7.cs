@@ -11,7 +11,7 @@ namespace SheetCore.App;
 
 public sealed partial class MainView : UserControl
 {
-    private void OnNameBoxGotFocus(object sender, GotFocusEventArgs e)
+    private void OnNameBoxGotFocus(object sender, FocusChangedEventArgs e)
     {
         // A pending cell edit is committed first; if it is rejected, the text is not selected.
         if (GridView.IsEditing && !GridView.CommitEdit(0, 0, false)) return;

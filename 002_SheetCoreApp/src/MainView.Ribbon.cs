@@ -398,7 +398,7 @@ public sealed partial class MainView : UserControl
             {
                 // Plain text carries no formats, so a formats-only paste of external text does
                 // nothing.
-                if (mode == PasteMode.FormatsOnly) return;
+                if (mode == PasteMode.Formats) return;
                 target = doc.PasteText(sheet, sheet.Selection, external);
             }
             else return;
@@ -458,7 +458,7 @@ public sealed partial class MainView : UserControl
     {
         if (_formatPainter == null || _doc == null || GridView.Sheet == null) return;
         var sheet = GridView.Sheet;
-        Run(() => _doc.Paste(sheet, sheet.Selection, _formatPainter, PasteMode.FormatsOnly));
+        Run(() => _doc.Paste(sheet, sheet.Selection, _formatPainter, PasteMode.Formats));
         // A non-sticky painter ends after one application.
         if (!_formatPainterSticky) CancelFormatPainter();
     }

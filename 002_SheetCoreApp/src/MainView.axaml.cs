@@ -67,9 +67,9 @@ public sealed partial class MainView : UserControl
 
         GridView.TouchMode = _mobile;
         GridView.AttachFormulaBar(FormulaBar);
-        GridView.SelectionChanged += OnSelectionChanged;
-        GridView.SelectionCompleted += (_, _) => RunOnUi("Wertvorschau", OnSelectionCompletedCore);
-        GridView.EditStateChanged += OnEditStateChanged;
+        GridView.SelectionChanged += (_, _) => OnSelectionChanged();
+        GridView.SelectionCompleted += (_, _) => RunOnUi("Wertvorschau", ApplyFormatPainterIfActive);
+        GridView.EditStateChanged += (_, _) => UpdateEditState();
         // The cast truncates rather than rounds, so a zoom of 1.25 shows "125 %" and 0.999 shows
         // "99 %".
         GridView.ZoomChanged += (_, _) => RunOnUi("Zoom", () => ZoomText.Text = $"{(int)(GridView.Zoom * 100)} %");
@@ -178,9 +178,9 @@ public sealed partial class MainView : UserControl
             // during activation, takes precedence, and the startup file is then ignored.
             if (_doc is not null) return;
             if (startupFile is not null)
-                await OpenLocalPathAsync(startupFile, rememberRecent: true, showError: true);
+                await OpenLocalPathAsync(startupFile, fallbackToNew: true);
             else if (_doc is null)
-                LoadDocument(WorkbookDocument.CreateNew());
+                LoadDocument(WorkbookDocument.CreateNew(), null);
             GridView.Focus();
             if (_settings.CheckUpdatesOnStartup) await CheckUpdatesAsync(false);
         }, DispatcherPriority.Background);

@@ -270,7 +270,7 @@ public sealed partial class MainView : UserControl
         if (_doc is null) return;
         // Find opens only if any open edit can be committed first.
         if (GridView.IsEditing && !GridView.CommitEdit()) return;
-        _find.ShowMode(replace);
+        _find.ShowMode(replace, null);
     }
 
     private void OnGoTo()
@@ -407,7 +407,7 @@ public sealed partial class MainView : UserControl
         Item("Ausschneiden", () => CopyOrCutAsync(cut: true), Material.Icons.MaterialIconKind.ContentCut, "Ctrl+X");
         Item("Kopieren", () => CopyOrCutAsync(cut: false), Material.Icons.MaterialIconKind.ContentCopy, "Ctrl+C");
         Item("Einfügen", () => PasteAsync(SheetCore.Core.PasteMode.All), Material.Icons.MaterialIconKind.ContentPaste, "Ctrl+V");
-        Item("Werte einfügen", () => PasteAsync(SheetCore.Core.PasteMode.ValuesOnly), null, "Ctrl+Shift+V");
+        Item("Werte einfügen", () => PasteAsync(SheetCore.Core.PasteMode.Values), null, "Ctrl+Shift+V");
         menu.Items.Add(new Separator());
 
         if (e.Kind is SheetCore.App.Controls.GridHitKind.ColumnHeader)
@@ -416,7 +416,7 @@ public sealed partial class MainView : UserControl
             Item("Spalten löschen", OnDeleteColumns, Material.Icons.MaterialIconKind.TableColumnRemove);
             Item("Inhalte löschen", () => OnClear(SheetCore.Core.ClearMode.Contents), Material.Icons.MaterialIconKind.Eraser, "Delete");
             menu.Items.Add(new Separator());
-            Item("Spaltenbreite …", OnColumnWidth);
+            Item("Spaltenbreite …", () => _ = OnColumnWidthAsync());
             Item("Breite automatisch anpassen", OnAutoFitColumns);
             Item("Ausblenden", OnHideColumns, Material.Icons.MaterialIconKind.EyeOffOutline);
             Item("Einblenden", OnUnhideColumns, Material.Icons.MaterialIconKind.EyeOutline);
@@ -427,7 +427,7 @@ public sealed partial class MainView : UserControl
             Item("Zeilen löschen", OnDeleteRows, Material.Icons.MaterialIconKind.TableRowRemove);
             Item("Inhalte löschen", () => OnClear(SheetCore.Core.ClearMode.Contents), Material.Icons.MaterialIconKind.Eraser, "Delete");
             menu.Items.Add(new Separator());
-            Item("Zeilenhöhe …", OnRowHeight);
+            Item("Zeilenhöhe …", () => _ = OnRowHeightAsync());
             Item("Höhe automatisch anpassen", OnAutoFitRows);
             Item("Ausblenden", OnHideRows, Material.Icons.MaterialIconKind.EyeOffOutline);
             Item("Einblenden", OnUnhideRows, Material.Icons.MaterialIconKind.EyeOutline);
@@ -457,7 +457,7 @@ public sealed partial class MainView : UserControl
                 && _doc.GetComment(GridView.Sheet, GridView.ActiveCell.Row, GridView.ActiveCell.Col) is not null)
                 Item("Kommentar löschen", OnDeleteComment, Material.Icons.MaterialIconKind.CommentRemove);
             menu.Items.Add(new Separator());
-            Item("Verbinden und zentrieren", OnMerge, Material.Icons.MaterialIconKind.TableMergeCells);
+            Item("Verbinden und zentrieren", () => _ = MergeAsync(true), Material.Icons.MaterialIconKind.TableMergeCells);
             Item("Zellverbund aufheben", OnUnmerge);
         }
         menu.Items.Add(new Separator());
@@ -557,7 +557,7 @@ public sealed partial class MainView : UserControl
                     _ = CopyOrCutAsync(cut: true); break;
                 // Ctrl+Shift+V pastes values only; this case must stay before the plain V case.
                 case Avalonia.Input.Key.V when shift:
-                    _ = PasteAsync(SheetCore.Core.PasteMode.ValuesOnly); break;
+                    _ = PasteAsync(SheetCore.Core.PasteMode.Values); break;
                 case Avalonia.Input.Key.V:
                     _ = PasteAsync(SheetCore.Core.PasteMode.All); break;
                 case Avalonia.Input.Key.Z:

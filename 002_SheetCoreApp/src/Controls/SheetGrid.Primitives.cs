@@ -8,7 +8,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Media.TextFormatting;
 using Avalonia.Media.Transformation;
-using SheetCore.Core.Undo;
 
 namespace SheetCore.App.Controls;
 

@@ -651,7 +651,7 @@ public sealed partial class SpreadsheetView : Grid
                     var s = _cols[c];
                     if (_sheet.HasContent(row, s.Index) || (merges is not null && InMerges(merges, row, s.Index)))
                         break;
-                    PaintOverflowPatch(dc, row, s, cell, toRight: true);
+                    PaintOverflowPatch(dc, row, s, cell, rightSide: true);
                     visible = visible.Union(new Rect(s.Start, cell.Top, s.Size, cell.Height));
                     grown += s.Size;
                 }
@@ -665,7 +665,7 @@ public sealed partial class SpreadsheetView : Grid
                     var s = _cols[c];
                     if (_sheet.HasContent(row, s.Index) || (merges is not null && InMerges(merges, row, s.Index)))
                         break;
-                    PaintOverflowPatch(dc, row, s, cell, toRight: false);
+                    PaintOverflowPatch(dc, row, s, cell, rightSide: false);
                     visible = visible.Union(new Rect(s.Start, cell.Top, s.Size, cell.Height));
                     grown += s.Size;
                 }
@@ -690,7 +690,7 @@ public sealed partial class SpreadsheetView : Grid
         double y = v.Vertical switch
         {
             VAlign.Top => cell.Top + Math.Max(1, Math.Round(zoom)),
-            VAlign.Middle => cell.Top + (cell.Height - lineH) / 2,
+            VAlign.Center => cell.Top + (cell.Height - lineH) / 2,
             _ => cell.Bottom - lineH - Math.Max(1, Math.Round(2 * zoom))
         };
         // Wrapped text taller than the cell is pinned to the top so the first line stays visible.

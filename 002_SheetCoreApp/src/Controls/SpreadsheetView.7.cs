@@ -69,6 +69,7 @@ public sealed partial class SpreadsheetView : Grid
     }
 
     /// <summary>What a view row/column currently points to in the sheet.</summary>
+    /// <remarks>Start is a screen pixel that already includes the header width, or the height for rows.</remarks>
     private readonly struct Seg
     {
         public Seg(int index, double start, double size)

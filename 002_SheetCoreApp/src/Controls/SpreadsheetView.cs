@@ -50,13 +50,6 @@ public sealed partial class SpreadsheetView : Grid
 
     // Anker/Endpunkt der mehrzelligen Markierung (für Extend / Auto-Scroll)
     private CellPos _anchor = new(1, 1), _extendEnd = new(1, 1);
-    /// <summary>
-    /// Start is a screen pixel that already includes the header width, or the height for rows.
-    /// </summary>
-    private sealed record Seg(int Index, double Start, double Size)
-    {
-        public double End => Start + Size;
-    }
 
     // ---------- Formeleingabe ----------
     private TextBox _editor = null!;
@@ -201,7 +194,7 @@ public sealed partial class SpreadsheetView : Grid
                 _anchor = _sheet.Selection.TopLeft == _sheet.ActiveCell
                     ? _sheet.Selection.TopLeft : _sheet.ActiveCell;
                 _extendEnd = _sheet.Selection.BottomRight;
-                _selectionKind = _sheet.Selection.IsFullSheet ? SelectionKind.FullSheet
+                _selectionKind = _sheet.Selection.IsFullSheet ? SelectionKind.All
                     : _sheet.Selection.IsFullColumns ? SelectionKind.Columns
                     : _sheet.Selection.IsFullRows ? SelectionKind.Rows : SelectionKind.Cells;
             }

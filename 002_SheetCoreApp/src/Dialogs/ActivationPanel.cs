@@ -148,7 +148,7 @@ public sealed class ActivationPanel : Avalonia.Controls.Border
     {
         try
         {
-            var text = await (TopLevel.GetTopLevel(this)?.Clipboard?.GetTextAsync() ?? Task.FromResult<string?>(null));
+            var text = await (TopLevel.GetTopLevel(this)?.Clipboard?.TryGetTextAsync() ?? Task.FromResult<string?>(null));
             if (string.IsNullOrWhiteSpace(text)) { ShowError("Die Zwischenablage enthält keinen Text."); return; }
             // The normalised key if one is recognised, else the trimmed text.
             var norm = License.NormalizeKey(text);

@@ -41,6 +41,9 @@ public class DesktopPlatform : IPlatform
 
     public virtual string UpdateEntry => "SheetCore-Linux";
     public virtual string UpdateFileKey => "deb";
+    /// <summary>Desktop updates come from the download page, not a store.</summary>
+    public virtual bool UpdatesViaStore => false;
+    public virtual void OpenStore() { }
 
     /// <summary>Desktop: there is nothing to hand off here.</summary>
     public virtual Task<string?> InstallUpdateAsync(string file) => Task.FromResult<string?>(null);
@@ -60,6 +63,7 @@ public class DesktopPlatform : IPlatform
 
     // ----- licensing ---------------------------------------------------
     public virtual bool RequiresLicense => false;
+    public virtual bool AccountSignInAvailable => false;
     public virtual string DeviceId => Environment.MachineName;
     public virtual string DeviceName => Environment.MachineName;
 

@@ -7,7 +7,10 @@ namespace SheetCore.App.Services;
 /// server, downloads the offered package and verifies its SHA-256.</summary>
 public static class UpdateService
 {
-    public const string DownloadPage = "https://updates.example/download/";
+    /// <summary>Base address of latest.json and the packages; the environment variable
+    /// SHEETCORE_UPDATE_URL points it elsewhere, e.g. at the stand-in in stubs/UpdateServer.</summary>
+    public static readonly string DownloadPage =
+        Environment.GetEnvironmentVariable("SHEETCORE_UPDATE_URL") is { Length: > 0 } url ? url : "https://updates.example/download/";
 
     /// <summary>AssemblyInformationalVersion of the running build.</summary>
     public static string InformationalVersion =>

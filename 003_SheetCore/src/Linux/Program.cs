@@ -1,5 +1,4 @@
 using Avalonia;
-using Avalonia.Desktop;
 
 namespace SheetCore.Linux;
 

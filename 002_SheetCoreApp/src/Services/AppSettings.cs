@@ -4,7 +4,7 @@ using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-namespace SheetCore.Services;
+namespace SheetCore.App.Services;
 
 /// <summary>
 /// Zentrale Datenablage. Portabel: Ordner SheetCore-Daten neben der EXE (alles an einem Ort).
@@ -93,13 +93,18 @@ public static class AppPaths
 /// <summary>Persistente Einstellungen (einstellungen.json im Datenordner).</summary>
 public sealed class AppSettings
 {
-    public List<string> RecentFiles { get; set; } = new();
+    /// <summary>Zuletzt verwendete Dateien, neueste zuerst.</summary>
+    public List<RecentFile> Recent { get; set; } = new();
     /// <summary>Rechengitter-Design; Standard Neon.</summary>
     public string GridTheme { get; set; } = "Neon";
     public string Theme { get; set; } = "Neon";
     public bool ShowGridLines { get; set; } = true;
     /// <summary>Letzte Formelsprache.</summary>
-    public string FormulaLanguage { get; set; }
+    public string? FormulaLanguage { get; set; }
+    /// <summary>Automatische Update-Prüfung beim Start.</summary>
+    public bool CheckUpdatesOnStartup { get; set; } = true;
+    /// <summary>Übersprungenes Update (Version-Commit); nur die automatische Prüfung schweigt dazu.</summary>
+    public string? SkippedUpdate { get; set; }
     /// <summary>Fenstergeometrie der letzten Sitzung; NaN = Standardplatzierung.</summary>
     public double WindowLeft { get; set; } = double.NaN;
     public double WindowTop { get; set; } = double.NaN;
@@ -110,11 +115,10 @@ public sealed class AppSettings
 
     /// <summary>Kanonische Ablage im Datenordner; eine alte PeldevioSheet-Datei wird beim Laden
     /// einmalig übernommen.</summary>
-    private static string FilePath => AppPaths.SettingsFile;
+    private static string FilePath => Path.Combine(Platform.Current.DataDirectory, "einstellungen.json");
 
-    private static readonly string LegacyFile = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-        "PeldevioSheet", "settings.json");
+    // The platform adopts the old PeldevioSheet folder as the data folder, so its file is found there.
+    private static string LegacyFile => Path.Combine(Platform.Current.DataDirectory, "settings.json");
 
     public static AppSettings Load()
     {
@@ -148,19 +152,21 @@ public sealed class AppSettings
     {
         try
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
             var v = new JsonSerializerOptions { WriteIndented = true, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
             File.WriteAllText(FilePath, JsonSerializer.Serialize(this, v));
         }
         catch { }
     } // Save
 
-    public void AddRecent(string path)
+    public void AddRecent(RecentFile recent)
     {
-        // Case-insensitive removal moves a reopened file to the front instead of listing it twice.
-        RecentFiles.RemoveAll(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase));
-        RecentFiles.Insert(0, path);
-        // Caps the list at 12: adding a 13th path drops the oldest entry.
-        if (RecentFiles.Count > 12) RecentFiles.RemoveRange(12, RecentFiles.Count - 12);
+        // Removing the same path (or, without a path, the same bookmark) moves a reopened file to
+        // the front instead of listing it twice. Linux paths are case-sensitive.
+        Recent.RemoveAll(r => recent.Path is not null ? r.Path == recent.Path : r.Path is null && r.Bookmark == recent.Bookmark);
+        Recent.Insert(0, recent);
+        // Caps the list at 12: adding a 13th entry drops the oldest entry.
+        if (Recent.Count > 12) Recent.RemoveRange(12, Recent.Count - 12);
         Save();
     } // AddRecent
 } // AppSettings
