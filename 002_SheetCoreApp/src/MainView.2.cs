@@ -41,7 +41,7 @@ public sealed partial class MainView : UserControl
         // (1, 0) moves down.
         CommitEditButton = UiKit.Tool(MaterialIconKind.Check, "Eingeben (Enter)", () => GridView.CommitEdit(0, 0));
         var fx = UiKit.TextTool("fx", "Formel beginnen (mit Autovervollständigung)", OnInsertFunction,
-            size: 14, weight: FontWeight.SemiBold);
+            fontSize: 14, weight: FontWeight.SemiBold);
         fx.FontStyle = FontStyle.Italic;
         foreach (var c in new Control[] { CancelEditButton, CommitEditButton, fx })
         {
@@ -82,7 +82,7 @@ public sealed partial class MainView : UserControl
             strip.Children.Add(b);
         }
         var abs = UiKit.TextTool("$", "Bezug absolut/relativ (F4)", () => GridView.ToggleAbsoluteReference(),
-            size: 16, weight: FontWeight.SemiBold);
+            fontSize: 16, weight: FontWeight.SemiBold);
         abs.Focusable = false;
         strip.Children.Add(abs);
         var auto = UiKit.TextTool("Σ", "AutoSumme", () => InsertAggregate("SUM"), fontSize: 17);

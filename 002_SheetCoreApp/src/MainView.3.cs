@@ -61,7 +61,7 @@ public sealed partial class MainView : UserControl
     public void NavigateTo(SheetModel sheet, CellPos pos)
     {
         if (!ReferenceEquals(sheet, GridView.Sheet)) SwitchToSheet(sheet);
-        GridView.SelectCell(pos.Row, pos.Col, scroll: true);
+        GridView.SelectCell(pos.Row, pos.Col, ensureVisible: true);
     }
 
     private async void OnBackRequested(object? sender, RoutedEventArgs e)
@@ -138,16 +138,13 @@ public sealed partial class MainView : UserControl
         };
     }
 
-    private bool _closeConfirmed;
-
-    /// <summary>Schließen des Fensters: bei ungespeicherten Änderungen erst fragen, dann erneut schließen.</summary>
+    /// <summary>Schließen des Fensters: bei ungespeicherten Änderungen erst fragen. Ein Schließen
+    /// aus dem Programm kommt von <see cref="QuitRequested"/>, das schon gefragt hat.</summary>
     private async void OnWindowClosing(object? sender, WindowClosingEventArgs e)
     {
-        if (_closeConfirmed || sender is not Window window) return;
+        if (e.IsProgrammatic) return;
         e.Cancel = true;
-        if (!await ConfirmDiscardAsync()) return;
-        _closeConfirmed = true;
-        window.Close();
+        if (await ConfirmDiscardAsync()) QuitRequested?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>Aktualisiert die Oberfläche auf dem UI-Thread; ein Fehler darin erscheint mit

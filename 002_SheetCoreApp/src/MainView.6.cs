@@ -276,7 +276,7 @@ public sealed partial class MainView
             };
 
             // Langes Drücken (nicht mit der Maus): öffnet das Tab-Menü unter dem Reiter, genau wie ein Rechtsklick.
-            Gestures.SetIsHoldWithMouseEnabled(tab, false);
+            InputElement.SetIsHoldWithMouseEnabled(tab, false);
             // Hold with the mouse is switched off above, so only touch and pen reach this handler.
             // The mouse opens the same menu through ContextRequested.
             tab.Holding += (_, e) =>

@@ -27,7 +27,7 @@ public sealed partial class MainView : UserControl
     private DateTime _lastPainterClick;
     private Color _lastFillColor;
     private Color? _lastFontColor;
-    private readonly AppSettings _settings;
+    private readonly AppSettings _settings = SheetCoreApp.Settings;
     private readonly bool _mobile;
     private WorkbookDocument? _doc;
     private DocumentLocation? _location;
@@ -62,13 +62,13 @@ public sealed partial class MainView : UserControl
     private Button? CommitEditButton;
     private string? _currentTab;
     private bool _started;
-    private readonly TaskCompletionSource _startedTcs;
+    private readonly TaskCompletionSource _startedTcs = new();
     private TextBlock? _brandText;
     private DispatcherTimer? _aggregateTimer;
-    private static readonly FilePickerFileType XlsxType;
-    private static readonly FilePickerFileType CsvType;
+    private static readonly FilePickerFileType XlsxType = new("Excel-Arbeitsmappe") { Patterns = new[] { "*.xlsx", "*.xlsm" } };
+    private static readonly FilePickerFileType CsvType = new("CSV-Datei") { Patterns = new[] { "*.csv", "*.txt" } };
     private bool _updateRunning;
-    private readonly Dictionary<string, Control> _tabs;
+    private readonly Dictionary<string, Control> _tabs = new();
     private ToggleButton? BoldButton;
     private ToggleButton? ItalicButton;
     private ToggleButton? UnderlineButton;

@@ -432,7 +432,7 @@ public sealed partial class SpreadsheetView : Grid
                 if (!string.Equals(prefix, _sheet.Name, StringComparison.OrdinalIgnoreCase)) continue; // another sheet
             }
             CellRange range = default;
-            if (!A1.TryParseRange(m.Groups["ref"].Value, ref range)) continue;
+            if (!A1.TryParseRange(m.Groups["ref"].Value, out range)) continue;
             // Colours cycle through the palette. ci only advances on references that parse, so
             // skipped matches don't use up a colour.
             _refHighlights.Add((range, RefColors[ci++ % RefColors.Length]));
