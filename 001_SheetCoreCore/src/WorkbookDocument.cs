@@ -139,8 +139,8 @@ public sealed partial class WorkbookDocument : IDisposable
         T result = change();
         var after = RangeSnapshot.Capture(ws, range, lineStyles, comments);
         Record(new UndoAction(description,
-            () => { before.Restore(ws); OnChanged(sheet, false); },
-            () => { after.Restore(ws); OnChanged(sheet, false); }, sheet, range), sheet, false);
+            () => { before.Restore(sheet.Worksheet); OnChanged(sheet, false); },
+            () => { after.Restore(sheet.Worksheet); OnChanged(sheet, false); }, sheet, range), sheet, false);
         return result;
     }
 

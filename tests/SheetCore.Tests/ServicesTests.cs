@@ -1,6 +1,3 @@
-// DISABLED until 002_SheetCoreApp builds: the services live in the app. To enable it, give the
-// test project a ProjectReference to SheetCore.App and delete the #if/#endif lines below.
-#if SHEETCORE_APP_BUILDS
 using SheetCore.App.Services;
 using SheetCore.Stubs;
 using Xunit;
@@ -60,4 +57,3 @@ public class ServicesTests
         Assert.Null(await location.ToRecentAsync());
     }
 }
-#endif

@@ -185,9 +185,13 @@ public class StructureTests
         s.Layout.SetColumnWidth(2, 99);
         var added = doc.AddSheet(null, 0);
         Assert.Equal(["Tabelle2", "Tabelle1"], doc.Workbook.Worksheets.OrderBy(w => w.Position).Select(w => w.Name));
+        doc.SetCellInput(added, 1, 1, "neu");
+        doc.Undo();
         doc.Undo();
         Assert.Single(doc.Sheets);
-        Assert.True(doc.Redo() != null && doc.Sheets[0] == added);
+        doc.Redo();
+        doc.Redo();   // die Eingabe landet im neu angelegten Arbeitsblatt
+        Assert.Equal((added, "neu"), (doc.Sheets[0], V(added, "A1").GetText()));
 
         var copy = doc.CopySheet(s);
         Assert.Equal(("Tabelle1 (2)", 2, "x", 99.0), (copy.Name, doc.Sheets.IndexOf(copy), V(copy, "A1").GetText(), copy.Layout.GetColumnWidth(2)));

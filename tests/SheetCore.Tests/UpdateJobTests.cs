@@ -1,6 +1,3 @@
-// DISABLED until 002_SheetCoreApp builds: UpdateService lives in the app. To enable it, give the
-// test project a ProjectReference to SheetCore.App and delete the #if/#endif lines below.
-#if SHEETCORE_APP_BUILDS
 using SheetCore.App.Services;
 using SheetCore.Core.Updates;
 using SheetCore.Stubs;
@@ -32,4 +29,3 @@ public class UpdateJobTests
         public override string CacheDirectory => cache;
     }
 }
-#endif
