@@ -3,7 +3,9 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using SheetCore.App;
 using SheetCore.Core;
 using Xunit;
@@ -15,7 +17,7 @@ public class UiTests
     /// <summary>The app's own view in its window, with the empty workbook that the start loads.</summary>
     internal static (MainWindow Window, MainView View) Start()
     {
-        var view = ((SheetCoreApp)Application.Current!).MainView!;
+        var view = new MainView();
         var window = new MainWindow(view);
         window.Show();
         Dispatcher.UIThread.RunJobs();
@@ -27,6 +29,32 @@ public class UiTests
         window.KeyTextInput(text);
         window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         Dispatcher.UIThread.RunJobs();
+    }
+
+    internal static Button? FindButton(Window window, string text) =>
+        window.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.IsEffectivelyVisible
+            && (b.Content as string == text || b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text)));
+
+    internal static void Click(Window window, string text)
+    {
+        var button = FindButton(window, text);
+        Assert.NotNull(button);
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    internal static bool Shows(Window window, string text) =>
+        window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text?.Contains(text) == true);
+
+    /// <summary>Lets the UI thread run until <paramref name="condition"/> holds (10 s at most).</summary>
+    internal static async Task WaitFor(Func<bool> condition)
+    {
+        for (int i = 0; i < 500 && !condition(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+        Assert.True(condition());
     }
 
     [AvaloniaFact]
