@@ -116,7 +116,9 @@ public sealed partial class WorkbookDocument : IDisposable
         FilePath = Path.GetFullPath(path);
         _savedStateId = History.StateId;
         _dirtyWithoutHistory = false;
-        RaiseDirtyIfChanged();
+        // Save runs off the UI thread (the main view awaits it and then updates its title), so the
+        // clean state is only noted here; the next change raises DirtyChanged again.
+        _lastDirty = false;
     }
 
     /// <summary>Schreibt einen Wert ohne Formel in die Zelle.</summary>

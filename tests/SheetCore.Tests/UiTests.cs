@@ -73,4 +73,22 @@ public class UiTests
         Assert.Equal(new CellPos(3, 1), sheet.ActiveCell);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task Opened_workbook_is_edited_and_saved_in_place()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("sheetcore-ui-").FullName, "Daten.xlsx");
+        using (var doc = WorkbookDocument.CreateNew()) doc.Save(path, null);
+        var (window, view) = Start();
+        await view.OpenLocalPathAsync(path);
+        Assert.Equal("Daten.xlsx", view.Document!.DisplayName);
+
+        Type(window, "5");
+        window.KeyPress(Key.S, RawInputModifiers.Control, PhysicalKey.S, "s");
+        await WaitFor(() => Shows(window, "Gespeichert: Daten.xlsx"));
+        Assert.False(view.Document.IsDirty);
+        using var back = WorkbookDocument.Open(path);
+        Assert.Equal(5, back.Sheets[0].Worksheet.Cell("A1").GetDouble());
+        window.Close();
+    }
 }
