@@ -1,5 +1,5 @@
 // Stand-in for the platform's GalvoVel account sign-in: no account is signed in on this device.
-// Compiled into SheetCore.App (see SheetCore.App.csproj) as License.AccountSignIn's default.
+// Compiled into SheetCore.App (see SheetCore.App.csproj); License uses it for the account sign-in.
 using SheetCore.App.Services;
 
 namespace SheetCore.Stubs;

@@ -1,6 +1,6 @@
 // Stand-in for the PeldevioOffice licence server (activation by product key or by account).
 // There is no licence server here: every activation is refused, so no licence ever becomes valid.
-// Compiled into SheetCore.App (see SheetCore.App.csproj) as License.Server's default.
+// Compiled into SheetCore.App (see SheetCore.App.csproj); License asks it for every activation.
 using SheetCore.App.Services;
 
 namespace SheetCore.Stubs;

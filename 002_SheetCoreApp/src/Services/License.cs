@@ -35,8 +35,8 @@ public sealed class AccountSignInException(string code, string message) : Except
 public static class License
 {
     /// <summary>The licence server; the stand-in in stubs/Licensing refuses every activation.</summary>
-    public static ILicenseServer Server { get; set; } = new LicenseServerStandIn();
-    public static IAccountSignIn AccountSignIn { get; set; } = new AccountSignInStandIn();
+    private static readonly ILicenseServer Server = new LicenseServerStandIn();
+    private static readonly IAccountSignIn AccountSignIn = new AccountSignInStandIn();
 
     // The licence the server granted in this session.
     private static LicenseInfo? _granted;
