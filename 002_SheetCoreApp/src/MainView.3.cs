@@ -144,6 +144,8 @@ public sealed partial class MainView : UserControl
     {
         if (e.IsProgrammatic) return;
         e.Cancel = true;
+        // While a dialog is open (such as the prompt of an earlier close), it is answered first.
+        if (Dialogs.HasOpenDialog) return;
         if (await ConfirmDiscardAsync()) QuitRequested?.Invoke(this, EventArgs.Empty);
     }
 
