@@ -229,6 +229,10 @@ public sealed partial class MainView
         // Cleared before the null check, so with no document the tab bar ends up empty.
         SheetTabsPanel.Children.Clear();
         if (_doc is null) return;
+        // A sheet that leaves the workbook (undoing its insertion or duplication) leaves the grid
+        // too, before its worksheet is deleted; the first visible sheet takes its place.
+        if (GridView.Sheet is { } shown && !_doc.Sheets.Contains(shown))
+            GridView.Sheet = _doc.Sheets.FirstOrDefault(s => !s.IsHidden);
 
         foreach (SheetModel sheet in _doc.Sheets)
         {
@@ -381,8 +385,13 @@ public sealed partial class MainView
 
         // Enabled only while more than one sheet is visible, so hiding never leaves the workbook
         // without a visible sheet.
-        Item("Ausblenden", () => Run(() => doc!.SetSheetHidden(sheet, true)),
-            MaterialIconKind.EyeOffOutline, doc.Sheets.Count(s => !s.IsHidden) > 1);
+        // The grid then moves to the next visible sheet, or to the last one when none follows.
+        Item("Ausblenden", () => Run(() =>
+        {
+            doc!.SetSheetHidden(sheet, true);
+            if (GridView.Sheet == sheet)
+                SwitchToSheet(doc.Sheets.Skip(index + 1).FirstOrDefault(s => !s.IsHidden) ?? doc.Sheets.Last(s => !s.IsHidden));
+        }), MaterialIconKind.EyeOffOutline, doc.Sheets.Count(s => !s.IsHidden) > 1);
 
         List<SheetModel> hidden = doc.Sheets.Where(s => s.IsHidden).ToList();
         if (hidden.Count > 0)

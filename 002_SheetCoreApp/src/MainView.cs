@@ -593,6 +593,8 @@ public sealed partial class MainView : UserControl
                 case Avalonia.Input.Key.OemQuestion:
                 case Avalonia.Input.Key.OemTilde:
                 case Avalonia.Input.Key.OemBackslash:
+                // The German '#' key on Linux (X11 gives it no key of its own, only its US place).
+                case Avalonia.Input.Key.OemPipe:
                     OnToggleShowFormulas(); break;
                 default:
                     handled = false; break;

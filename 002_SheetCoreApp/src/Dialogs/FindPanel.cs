@@ -112,6 +112,8 @@ public sealed class FindPanel : Border
             if (e.Key == Key.Enter) { ReplaceOne(); e.Handled = true; }
             else if (e.Key == Key.Escape) { Close(); e.Handled = true; }
         };
+        // Esc also closes the bar while one of its buttons or option chips has the focus.
+        KeyDown += (_, e) => { if (e.Key == Key.Escape) { Close(); e.Handled = true; } };
     }
 
     private static ToggleButton Chip(string text, string tip)
@@ -174,7 +176,11 @@ public sealed class FindPanel : Border
             _status.Text = $"„{Needle}“ wurde nicht gefunden.";
             return;
         }
+        // Switching sheets focuses the grid; the box being typed in keeps the keyboard, so Enter
+        // goes on searching.
+        TextBox? typing = _find.IsKeyboardFocusWithin ? _find : _replace.IsKeyboardFocusWithin ? _replace : null;
         _navigate(hit.Sheet, hit.Pos);
+        typing?.Focus();
         _status.Text = $"Gefunden: {hit.Sheet.Name}!{hit.Pos}";
     }
 
