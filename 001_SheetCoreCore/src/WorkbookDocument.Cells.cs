@@ -350,7 +350,8 @@ public sealed partial class WorkbookDocument
     /// <summary>Fügt Text ein: jedes durch Tab/Zeilenumbruch getrennte Feld wird wie eine Eingabe gelesen.</summary>
     public CellRange PasteText(SheetModel sheet, CellRange selection, string text)
     {
-        var rows = SplitClipboardText(text);
+        // Tab-separated like a CSV file: fields in quotes may hold tabs and line breaks.
+        var rows = ParseCsv(text, '\t');
         int cols = rows.Max(r => r.Count);
         var (target, _, _) = PasteTarget(selection, rows.Count, cols, true);
         var ws = sheet.Worksheet;
@@ -380,38 +381,6 @@ public sealed partial class WorkbookDocument
         if (r2 > A1.MaxRows || c2 > A1.MaxCols)
             throw new InvalidOperationException("Der Bereich passt an dieser Stelle nicht mehr auf das Tabellenblatt.");
         return (new CellRange(selection.Row1, selection.Col1, r2, c2), repRows, repCols);
-    }
-
-    /// <summary>Zerlegt Text in Zeilen und Felder; Felder in Anführungszeichen dürfen Tab und Zeilenumbruch enthalten.</summary>
-    private static List<List<string>> SplitClipboardText(string text)
-    {
-        text = text.TrimEnd('\r', '\n');
-        var rows = new List<List<string>>();
-        var row = new List<string>();
-        var field = new StringBuilder();
-        bool quoted = false;
-        for (int i = 0; i < text.Length; i++)
-        {
-            char ch = text[i];
-            if (quoted)
-            {
-                if (ch != '"') field.Append(ch);
-                else if (i + 1 < text.Length && text[i + 1] == '"') { field.Append('"'); i++; }
-                else quoted = false;
-            }
-            else if (ch == '"' && field.Length == 0) quoted = true;
-            else if (ch == '\t') { row.Add(field.ToString()); field.Clear(); }
-            else if (ch is '\r' or '\n')
-            {
-                if (ch == '\r' && i + 1 < text.Length && text[i + 1] == '\n') i++;
-                row.Add(field.ToString()); field.Clear();
-                rows.Add(row); row = new();
-            }
-            else field.Append(ch);
-        }
-        row.Add(field.ToString());
-        rows.Add(row);
-        return rows;
     }
 
     /// <summary>Zustand einer Zelle mit R1C1-Formel (für verschobenes Einfügen); null bei leerer Zelle.</summary>

@@ -138,7 +138,10 @@ public sealed partial class WorkbookDocument : IDisposable
     {
         var ws = sheet.Worksheet;
         var before = RangeSnapshot.Capture(ws, range, lineStyles, comments);
-        T result = change();
+        T result;
+        // A change that fails halfway is taken back whole, since it leaves no undo step.
+        try { result = change(); }
+        catch { before.Restore(ws); OnChanged(sheet, false); throw; }
         var after = RangeSnapshot.Capture(ws, range, lineStyles, comments);
         Record(new UndoAction(description,
             () => { before.Restore(sheet.Worksheet); OnChanged(sheet, false); },

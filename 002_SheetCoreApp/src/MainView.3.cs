@@ -93,7 +93,9 @@ public sealed partial class MainView : UserControl
     private void Run(System.Action action)
     {
         // Errors are shown without awaiting the dialog, so the action's caller is not blocked.
-        try { action(); }
+        // After the command its button doesn't keep the keyboard: typing and shortcuts go on in the
+        // grid. An error dialog keeps it instead.
+        try { action(); if (!_mobile) GridView.Focus(); }
         catch (Exception ex) { _ = ShowError(ex.Message); }
     }
 

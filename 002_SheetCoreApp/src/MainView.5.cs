@@ -76,7 +76,12 @@ public sealed partial class MainView : UserControl
                 // new was picked, so comparing with the current font name avoids applying an
                 // unchanged font.
                 if (!_updatingUi && FontFamilyBox.SelectedItem is string name && name != CurrentFormat()?.FontName)
+                {
                     ApplyStyle(s => s.Font.FontName = name, "Schriftart");
+                    // The box takes the focus back once its list has closed, so the grid gets it
+                    // afterwards.
+                    if (!_mobile) Avalonia.Threading.Dispatcher.UIThread.Post(() => GridView.Focus());
+                }
             };
             FontSizeBox = new ComboBox { Width = 76, ItemsSource = FontSizes.Select(s => s.ToString(System.Globalization.CultureInfo.CurrentCulture)).ToList(), VerticalAlignment = VerticalAlignment.Center };
             ToolTip.SetTip(FontSizeBox, "Schriftgrad");

@@ -25,7 +25,7 @@ public sealed partial class MainView : UserControl
     private ClipboardPayload? _formatPainter;
     private bool _formatPainterSticky;
     private DateTime _lastPainterClick;
-    private Color _lastFillColor;
+    private Color _lastFillColor = Color.FromRgb(255, 194, 77);
     private Color? _lastFontColor;
     private readonly AppSettings _settings = SheetCoreApp.Settings;
     private readonly bool _mobile;
@@ -174,10 +174,11 @@ public sealed partial class MainView : UserControl
         int v = Math.Min(15, ActiveFormat().Indent + 1);
         ApplyStyle(s =>
         {
-            s.Alignment.Indent = v;
-            // A General alignment is switched to Left so the indent takes effect.
-            if (s.Alignment.Horizontal == XLAlignmentHorizontalValues.General)
+            // An indent needs a left or right alignment (ClosedXML refuses it with any other), so
+            // General, Center and the like are switched to Left first, as Excel does.
+            if (s.Alignment.Horizontal is not (XLAlignmentHorizontalValues.Left or XLAlignmentHorizontalValues.Right or XLAlignmentHorizontalValues.Distributed))
                 s.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
+            s.Alignment.Indent = v;
         }, "Einzug");
     }
     private void OnIndentDecrease()
@@ -308,6 +309,7 @@ public sealed partial class MainView : UserControl
         var change = panel.BuildChange();
         // A null change means nothing was altered.
         if (change != null) Run(() => doc.ApplyStyle(sheet, sheet.Selection, change, "Zellen formatieren"));
+        if (!_mobile) GridView.Focus();
     }
 
     // -------- Verbinden/Trennen ---------------------------------------
@@ -363,6 +365,7 @@ public sealed partial class MainView : UserControl
             }
         }
         catch (Exception ex) { await ShowError(ex.Message); }
+        if (!_mobile) GridView.Focus();
     }
 
     private async Task PasteAsync(PasteMode mode)
@@ -404,6 +407,7 @@ public sealed partial class MainView : UserControl
             else return;
             GridView.SelectRange(target, target.TopLeft);
             SetStatus($"Eingefügt in {target}.");
+            if (!_mobile) GridView.Focus();
         }
         catch (Exception ex) { await ShowError(ex.Message); }
     }
@@ -446,6 +450,7 @@ public sealed partial class MainView : UserControl
         }
         catch (Exception ex) { _ = ShowError(ex.Message); }
         UpdateFormatPainterUi();
+        if (!_mobile) GridView.Focus();
     }
 
     private void UpdateFormatPainterUi()
@@ -504,6 +509,7 @@ public sealed partial class MainView : UserControl
             if (a.Range is { } r) GridView.SelectRange(r);
         }
         SetStatus(a.Description);
+        if (!_mobile) GridView.Focus();
     }
 
     // -------- Zeilen/Spalten einfügen/löschen -------------------------

@@ -164,4 +164,19 @@ public class CoreRuleTests
         }
         finally { File.Delete(path); }
     }
+
+    [Fact]
+    public void Failing_change_is_taken_back_whole()
+    {
+        using var doc = WorkbookDocument.CreateNew();
+        var sheet = doc.Sheets[0];
+        Assert.ThrowsAny<Exception>(() => doc.ApplyStyle(sheet, CellRange.Single(1, 1), s =>
+        {
+            s.Font.Bold = true;
+            s.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
+            s.Alignment.Indent = 2;
+        }, "Zellen formatieren"));
+        Assert.False(sheet.Worksheet.Cell(1, 1).Style.Font.Bold);
+        Assert.False(doc.History.CanUndo);
+    }
 }

@@ -150,9 +150,9 @@ public sealed class FormatCellsPanel : UserControl
         }
         if (_rotationChanged && _rotation.Value is decimal deg)
         {
+            // ClosedXML takes −90..90 itself and writes negative degrees to the file as 91..180.
             int d = (int)Math.Clamp(deg, -90, 90);
-            int stored = d >= 0 ? d : 90 - d; // negative degrees are stored as 91..180
-            changes.Add(s => s.Alignment.TextRotation = stored);
+            changes.Add(s => s.Alignment.TextRotation = d);
         }
         if (_wrapChanged)
         {
