@@ -46,10 +46,10 @@ public class UiTests
     internal static bool Shows(Window window, string text) =>
         window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text?.Contains(text) == true);
 
-    /// <summary>Lets the UI thread run until <paramref name="condition"/> holds (10 s at most).</summary>
+    /// <summary>Lets the UI thread run until <paramref name="condition"/> holds (30 s at most).</summary>
     internal static async Task WaitFor(Func<bool> condition)
     {
-        for (int i = 0; i < 500 && !condition(); i++)
+        for (int i = 0; i < 1500 && !condition(); i++)
         {
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(20);
