@@ -92,17 +92,28 @@ public sealed partial class WorkbookDocument : IDisposable
         {
             var ws = sheet.Worksheet;
             var layout = sheet.Layout;
-            ws.ColumnWidth = SheetLayout.PixelsToChars(layout.DefaultColumnWidth);
-            ws.RowHeight = SheetLayout.PixelsToPoints(layout.DefaultRowHeight);
-            foreach (var column in ws.Columns()) if (!layout.HasCustomColumnWidth(column.ColumnNumber())) column.Width = ws.ColumnWidth;
-            foreach (var row in ws.Rows()) if (!layout.HasCustomRowHeight(row.RowNumber())) row.ClearHeight();
+            // Defaults are written only when changed, so an unchanged sheet keeps Excel's own.
+            if (SheetLayout.CharsToPixels(ws.ColumnWidth) != layout.DefaultColumnWidth) ws.ColumnWidth = SheetLayout.PixelsToChars(layout.DefaultColumnWidth);
+            if (SheetLayout.PointsToPixels(ws.RowHeight) != layout.DefaultRowHeight) ws.RowHeight = SheetLayout.PixelsToPoints(layout.DefaultRowHeight);
+            // Columns and rows the worksheet holds follow the layout; the others are touched only
+            // where the layout sizes or hides them (ws.Column(c) would add every column to the file).
+            foreach (var column in ws.Columns())
+            {
+                int c = column.ColumnNumber();
+                if (!layout.HasCustomColumnWidth(c)) column.Width = ws.ColumnWidth;
+                if (column.IsHidden && !layout.IsColumnHidden(c)) column.Unhide();
+            }
+            foreach (var row in ws.Rows())
+            {
+                int r = row.RowNumber();
+                if (!layout.HasCustomRowHeight(r)) row.ClearHeight();
+                if (row.IsHidden && !layout.IsRowHidden(r)) row.Unhide();
+            }
             for (int c = 1; c <= A1.MaxCols; c++)
             {
                 if (layout.HasCustomColumnWidth(c)) ws.Column(c).Width = SheetLayout.PixelsToChars(layout.GetRawColumnWidth(c));
                 if (layout.IsColumnHidden(c)) ws.Column(c).Hide();
-                else if (ws.Column(c).IsHidden) ws.Column(c).Unhide();
             }
-            foreach (var row in ws.Rows()) if (row.IsHidden && !layout.IsRowHidden(row.RowNumber())) row.Unhide();
             for (int r = 1; r <= A1.MaxRows; r++)
             {
                 if (layout.HasCustomRowHeight(r)) ws.Row(r).Height = SheetLayout.PixelsToPoints(layout.GetRawRowHeight(r));

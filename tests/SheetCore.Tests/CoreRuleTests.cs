@@ -161,6 +161,10 @@ public class CoreRuleTests
             Assert.Equal(30, s.Layout.GetRowHeight(2));
             Assert.True(s.Layout.IsRowHidden(4));
             Assert.False(s.Layout.IsRowHidden(3));
+            // Only the columns in use or sized are written, not all 16384.
+            using (var zip = System.IO.Compression.ZipFile.OpenRead(path))
+            using (var xml = new StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml")!.Open()))
+                Assert.DoesNotContain("max=\"16384\"", xml.ReadToEnd());
         }
         finally { File.Delete(path); }
     }
