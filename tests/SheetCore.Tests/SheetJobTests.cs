@@ -25,12 +25,6 @@ public class SheetJobTests
         return (window, view, view.View.Sheet!);
     }
 
-    private static void Press(Window window, Key key, RawInputModifiers mods = RawInputModifiers.None)
-    {
-        window.KeyPress(key, mods, PhysicalKey.None, null);
-        Dispatcher.UIThread.RunJobs();
-    }
-
     /// <summary>Clicks the open menu's entry, or opens its submenu.</summary>
     private static void ClickItem(Window window, string header)
     {
@@ -51,8 +45,7 @@ public class SheetJobTests
 
     /// <summary>A ribbon button by its label or, for buttons without one, its tooltip.</summary>
     private static Button UiKitButton(Window window, string text) =>
-        UiTests.FindButton(window, text) ?? window.GetVisualDescendants().OfType<Button>()
-            .First(b => b.IsEffectivelyVisible && ToolTip.GetTip(b) as string == text);
+        UiTests.FindButton(window, text) ?? UiTests.ToolByTip(window, text);
 
     private static void ClickTool(Window window, string text)
     {
@@ -90,12 +83,12 @@ public class SheetJobTests
         view.View.SelectRange(CellRange.Columns(1, 1));
         ClickTool(window, "Spalten");
         Assert.Equal("Name", sheet.Worksheet.Cell("B1").GetString());
-        Press(window, Key.OemMinus, RawInputModifiers.Control);
+        UiTests.Press(window, Key.OemMinus, RawInputModifiers.Control);
         Assert.Equal("Name", sheet.Worksheet.Cell("A1").GetString());
         view.View.SelectRange(CellRange.Rows(2, 2));
-        Press(window, Key.OemMinus, RawInputModifiers.Control);
+        UiTests.Press(window, Key.OemMinus, RawInputModifiers.Control);
         Assert.Equal("C", sheet.Worksheet.Cell("A2").GetString());
-        Press(window, Key.OemPlus, RawInputModifiers.Control);
+        UiTests.Press(window, Key.OemPlus, RawInputModifiers.Control);
         Assert.True(sheet.Worksheet.Cell("A2").IsEmpty());
         window.Close();
     }
@@ -135,7 +128,7 @@ public class SheetJobTests
         Answer(window, "prüfen");
         Assert.Equal("prüfen", view.Document!.GetComment(sheet, 2, 2));
         Assert.Equal("prüfen", sheet.GetVisual(2, 2).Comment);
-        Press(window, Key.F2, RawInputModifiers.Shift);
+        UiTests.Press(window, Key.F2, RawInputModifiers.Shift);
         Answer(window, "geprüft");
         Assert.Equal("geprüft", view.Document.GetComment(sheet, 2, 2));
         ClickTool(window, "Kommentar löschen");
@@ -148,13 +141,13 @@ public class SheetJobTests
     {
         var (window, view, sheet) = StartWithData();
         view.View.SelectCell(1, 4);
-        Press(window, Key.OemPeriod, RawInputModifiers.Control);
+        UiTests.Press(window, Key.OemPeriod, RawInputModifiers.Control);
         Assert.Equal(DateTime.Today, sheet.Worksheet.Cell("D1").GetDateTime());
 
         view.View.SelectCell(5, 2);
         UiTests.Click(window, "EINFÜGEN");
         ClickTool(window, "Summe");
-        Press(window, Key.Enter);
+        UiTests.Press(window, Key.Enter);
         Assert.Equal("SUM(B2:B4)", sheet.Worksheet.Cell("B5").FormulaA1);
         view.View.SelectRange(new CellRange(2, 2, 3, 2));
         ClickTool(window, "Summe");
@@ -179,7 +172,7 @@ public class SheetJobTests
         Assert.Equal(3, sheet.Worksheet.Cell("B4").GetDouble());
         ClickTool(window, "Rechts");
         Assert.Equal(3, sheet.Worksheet.Cell("C4").GetDouble());
-        Press(window, Key.F9);
+        UiTests.Press(window, Key.F9);
         Assert.True(UiTests.Shows(window, "Alle Formeln wurden neu berechnet."));
         window.Close();
     }
@@ -191,24 +184,24 @@ public class SheetJobTests
         UiTests.Click(window, "EINFÜGEN");
         ClickTool(window, "Blatt");
         UiTests.Type(window, "a");
-        Press(window, Key.PageUp, RawInputModifiers.Control);
+        UiTests.Press(window, Key.PageUp, RawInputModifiers.Control);
         Assert.Same(sheet, view.View.Sheet);
 
-        Press(window, Key.F, RawInputModifiers.Control);
+        UiTests.Press(window, Key.F, RawInputModifiers.Control);
         var find = window.GetVisualDescendants().OfType<TextBox>().First(t => t.IsEffectivelyVisible && t.IsFocused);
         find.Text = "a";
         UiKitButton(window, "Alle Blätter").SetValue(ToggleButton.IsCheckedProperty, true);
         view.View.SelectCell(1, 1);
-        Press(window, Key.Enter);
+        UiTests.Press(window, Key.Enter);
         Assert.Equal(new CellPos(3, 1), view.View.ActiveCell);
-        Press(window, Key.Enter);
+        UiTests.Press(window, Key.Enter);
         Assert.Equal("Tabelle2", view.View.Sheet!.Name);
         // The find box keeps the keyboard after the sheet switch, so Enter goes on searching.
-        Press(window, Key.Enter);
+        UiTests.Press(window, Key.Enter);
         Assert.Same(sheet, view.View.Sheet);
         Assert.Equal(new CellPos(1, 1), view.View.ActiveCell);
 
-        Press(window, Key.H, RawInputModifiers.Control);
+        UiTests.Press(window, Key.H, RawInputModifiers.Control);
         UiKitButton(window, "Ganze Zelle").SetValue(ToggleButton.IsCheckedProperty, true);
         window.GetVisualDescendants().OfType<TextBox>().First(t => t.IsEffectivelyVisible && t.Watermark == "Ersetzen durch …").Text = "Z";
         UiTests.Click(window, "Alle");
@@ -216,9 +209,9 @@ public class SheetJobTests
         Assert.Equal("Z", sheet.Worksheet.Cell("A3").GetString());
         Assert.Equal("Z", view.Document!.Sheets[1].Worksheet.Cell("A1").GetString());
         UiKitButton(window, "Alle").Focus();
-        Press(window, Key.Escape);
+        UiTests.Press(window, Key.Escape);
         Assert.False(find.IsEffectivelyVisible);
-        Press(window, Key.Z, RawInputModifiers.Control);
+        UiTests.Press(window, Key.Z, RawInputModifiers.Control);
         Assert.Equal("a", view.Document.Sheets[1].Worksheet.Cell("A1").GetString());
         window.Close();
     }
@@ -229,11 +222,11 @@ public class SheetJobTests
         var (window, view, _) = StartWithData();
         UiTests.Click(window, "EINFÜGEN");
         ClickTool(window, "Blatt");
-        Press(window, Key.PageUp, RawInputModifiers.Control);
-        Press(window, Key.G, RawInputModifiers.Control);
+        UiTests.Press(window, Key.PageUp, RawInputModifiers.Control);
+        UiTests.Press(window, Key.G, RawInputModifiers.Control);
         UiTests.Type(window, "A1:B3");
         Assert.Equal(new CellRange(1, 1, 3, 2), view.View.Selection);
-        Press(window, Key.G, RawInputModifiers.Control);
+        UiTests.Press(window, Key.G, RawInputModifiers.Control);
         UiTests.Type(window, "Tabelle2!C5");
         Assert.Equal("Tabelle2", view.View.Sheet!.Name);
         Assert.Equal(new CellPos(5, 3), view.View.ActiveCell);
@@ -261,7 +254,7 @@ public class SheetJobTests
         Assert.NotEqual(lines, view.View.GridLinesVisible);
         // Ctrl+# is OemPipe on Linux with a German keyboard.
         view.View.Focus();
-        Press(window, Key.OemPipe, RawInputModifiers.Control);
+        UiTests.Press(window, Key.OemPipe, RawInputModifiers.Control);
         Assert.True(view.View.ShowFormulas);
         ClickTool(window, "Formeln");
         Assert.False(view.View.ShowFormulas);
@@ -296,8 +289,8 @@ public class SheetJobTests
         SheetMenu(window, "Umsatz (2)", "Registerfarbe", "Grün");
         Assert.Equal(["Umsatz", "Tabelle1", "Umsatz (2)"], doc.Sheets.Select(s => s.Name));
         Assert.Equal(0xFF2BFFA3u, doc.Sheets[2].TabColor | 0xFF000000u);
-        Press(window, Key.PageDown, RawInputModifiers.Control);
-        Press(window, Key.PageDown, RawInputModifiers.Control);
+        UiTests.Press(window, Key.PageDown, RawInputModifiers.Control);
+        UiTests.Press(window, Key.PageDown, RawInputModifiers.Control);
         Assert.Equal("Umsatz (2)", view.View.Sheet!.Name);
         Assert.True(Tab(window, "Umsatz (2)").IsChecked);
         window.Close();
@@ -324,7 +317,7 @@ public class SheetJobTests
         var (window, view) = UiTests.Start();
         ClickTool(window, "Neues Tabellenblatt (Umschalt+F11)");
         Assert.Equal("Tabelle2", view.View.Sheet!.Name);
-        Press(window, Key.Z, RawInputModifiers.Control);
+        UiTests.Press(window, Key.Z, RawInputModifiers.Control);
         Assert.Same(Assert.Single(view.Document!.Sheets), view.View.Sheet);
         Assert.True(Tab(window, "Tabelle1").IsChecked);
         Assert.False(UiTests.Shows(window, "fehlgeschlagen"));
@@ -352,18 +345,18 @@ public class SheetJobTests
     {
         var (window, view, _) = StartWithData();
         view.View.SelectCell(1, 1);
-        Press(window, Key.Down, RawInputModifiers.Control);
+        UiTests.Press(window, Key.Down, RawInputModifiers.Control);
         Assert.Equal(new CellPos(4, 1), view.View.ActiveCell);
-        Press(window, Key.Right, RawInputModifiers.Control | RawInputModifiers.Shift);
+        UiTests.Press(window, Key.Right, RawInputModifiers.Control | RawInputModifiers.Shift);
         Assert.Equal(new CellRange(4, 1, 4, 2), view.View.Selection);
-        Press(window, Key.Home);
-        Press(window, Key.Up, RawInputModifiers.Shift);
+        UiTests.Press(window, Key.Home);
+        UiTests.Press(window, Key.Up, RawInputModifiers.Shift);
         Assert.Equal(new CellRange(3, 1, 4, 1), view.View.Selection);
-        Press(window, Key.End, RawInputModifiers.Control);
+        UiTests.Press(window, Key.End, RawInputModifiers.Control);
         Assert.Equal(new CellPos(4, 2), view.View.ActiveCell);
-        Press(window, Key.PageDown);
+        UiTests.Press(window, Key.PageDown);
         Assert.True(view.View.ActiveCell.Row > 4);
-        Press(window, Key.A, RawInputModifiers.Control);
+        UiTests.Press(window, Key.A, RawInputModifiers.Control);
         Assert.True(view.View.Selection.IsFullRows && view.View.Selection.IsFullColumns);
         window.Close();
     }

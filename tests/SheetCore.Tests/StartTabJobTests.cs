@@ -19,10 +19,6 @@ namespace SheetCore.Tests;
 /// <summary>Jobs of the START tab and of work in the cells, through the real MainView.</summary>
 public class StartTabJobTests
 {
-    /// <summary>A ribbon or header tool by its tooltip.</summary>
-    private static Button Tool(Window window, string tip) =>
-        window.GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible && ToolTip.GetTip(b) as string == tip);
-
     /// <summary>A real click on a control, in its upper part: the ribbon's scroll bar lies over the lower one.</summary>
     private static void ClickOn(Window window, Control c)
     {
@@ -37,14 +33,8 @@ public class StartTabJobTests
     /// <summary>Clicks an entry of a ribbon menu button.</summary>
     private static void MenuEntry(Window window, string tip, string entry)
     {
-        ((MenuFlyout)Tool(window, tip).Flyout!).Items.OfType<MenuItem>().First(m => (string?)m.Header == entry)
+        ((MenuFlyout)UiTests.ToolByTip(window, tip).Flyout!).Items.OfType<MenuItem>().First(m => (string?)m.Header == entry)
             .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    private static void Key(Window window, Key key, RawInputModifiers mods = RawInputModifiers.None)
-    {
-        window.KeyPress(key, mods, PhysicalKey.None, null);
         Dispatcher.UIThread.RunJobs();
     }
 
@@ -85,12 +75,12 @@ public class StartTabJobTests
         var bar = window.GetVisualDescendants().OfType<TextBox>().First(t => ToolTip.GetTip(t) as string == "Bearbeitungsleiste");
         ClickOn(window, bar);
         window.KeyTextInput("=SUMM");
-        Key(window, Avalonia.Input.Key.Tab);
+        UiTests.Press(window, Avalonia.Input.Key.Tab);
         window.KeyTextInput("A1");
-        Key(window, Avalonia.Input.Key.F4);
+        UiTests.Press(window, Avalonia.Input.Key.F4);
         window.KeyTextInput(":A2)");
         Assert.Equal("=SUMME($A$1:A2)", bar.Text);
-        Key(window, Avalonia.Input.Key.Enter);
+        UiTests.Press(window, Avalonia.Input.Key.Enter);
 
         Assert.Equal("SUM($A$1:A2)", ws.Cell("A3").FormulaA1);
         Assert.Equal("5", view.Document.Sheets[0].GetVisual(3, 1).Text);
@@ -103,20 +93,20 @@ public class StartTabJobTests
         var (window, view) = UiTests.Start();
         var ws = view.Document!.Sheets[0].Worksheet;
         window.KeyTextInput("Zeile1");
-        Key(window, Avalonia.Input.Key.Enter, RawInputModifiers.Alt);
+        UiTests.Press(window, Avalonia.Input.Key.Enter, RawInputModifiers.Alt);
         window.KeyTextInput("Zeile2");
-        Key(window, Avalonia.Input.Key.Enter);
+        UiTests.Press(window, Avalonia.Input.Key.Enter);
         Assert.Equal("Zeile1\nZeile2", ws.Cell("A1").GetText());
         Assert.True(ws.Cell("A1").Style.Alignment.WrapText);
 
         view.View.SelectRange(new CellRange(2, 2, 3, 3));
         window.KeyTextInput("=A$1&\"!\"");
-        Key(window, Avalonia.Input.Key.Enter, RawInputModifiers.Control);
+        UiTests.Press(window, Avalonia.Input.Key.Enter, RawInputModifiers.Control);
         Assert.Equal("B$1&\"!\"", ws.Cell("C3").FormulaA1);
 
         view.View.SelectCell(5, 1);
         window.KeyTextInput("verworfen");
-        Key(window, Avalonia.Input.Key.Escape);
+        UiTests.Press(window, Avalonia.Input.Key.Escape);
         Assert.False(view.View.IsEditing);
         Assert.True(ws.Cell("A5").Value.IsBlank);
         window.Close();
@@ -130,10 +120,10 @@ public class StartTabJobTests
         UiTests.Type(window, "1");
         UiTests.Type(window, "=A1+1");
         view.View.SelectRange(new CellRange(1, 1, 2, 1));
-        Key(window, Avalonia.Input.Key.C, RawInputModifiers.Control);
+        UiTests.Press(window, Avalonia.Input.Key.C, RawInputModifiers.Control);
         await Settle();
         view.View.SelectCell(1, 2);
-        Key(window, Avalonia.Input.Key.V, RawInputModifiers.Control | RawInputModifiers.Shift);
+        UiTests.Press(window, Avalonia.Input.Key.V, RawInputModifiers.Control | RawInputModifiers.Shift);
         await Settle();
         Assert.False(ws.Cell("B2").HasFormula);
         Assert.Equal(2, ws.Cell("B2").GetDouble());
@@ -145,7 +135,7 @@ public class StartTabJobTests
         // Text copied in another program is read as typed input.
         await window.Clipboard!.SetTextAsync("7,5\tx\n=A1*3");
         view.View.SelectCell(6, 1);
-        Key(window, Avalonia.Input.Key.V, RawInputModifiers.Control);
+        UiTests.Press(window, Avalonia.Input.Key.V, RawInputModifiers.Control);
         await Settle();
         Assert.Equal(7.5, ws.Cell("A6").GetDouble());
         Assert.Equal("x", ws.Cell("B6").GetText());
@@ -158,14 +148,14 @@ public class StartTabJobTests
     {
         var (window, view) = UiTests.Start();
         var ws = view.Document!.Sheets[0].Worksheet;
-        Key(window, Avalonia.Input.Key.B, RawInputModifiers.Control);
-        var painter = Tool(window, "Format übertragen (zweimal tippen: mehrfach)");
+        UiTests.Press(window, Avalonia.Input.Key.B, RawInputModifiers.Control);
+        var painter = UiTests.ToolByTip(window, "Format übertragen (zweimal tippen: mehrfach)");
         ClickOn(window, painter);
         ClickOn(window, painter);
         ClickCell(window, view, 2, 1);
         ClickCell(window, view, 3, 2);
         Assert.True(ws.Cell("A2").Style.Font.Bold && ws.Cell("B3").Style.Font.Bold);
-        Key(window, Avalonia.Input.Key.Escape);
+        UiTests.Press(window, Avalonia.Input.Key.Escape);
         ClickCell(window, view, 4, 1);
         Assert.False(ws.Cell("A4").Style.Font.Bold);
         Assert.False(((ToggleButton)painter).IsChecked);
@@ -178,10 +168,10 @@ public class StartTabJobTests
         var (window, view) = UiTests.Start();
         var ws = view.Document!.Sheets[0].Worksheet;
         view.View.SelectRange(new CellRange(1, 1, 2, 2));
-        Key(window, Avalonia.Input.Key.I, RawInputModifiers.Control);
-        Key(window, Avalonia.Input.Key.D5, RawInputModifiers.Control);
-        ClickOn(window, Tool(window, "Unterstrichen (Strg+U)"));
-        ClickOn(window, Tool(window, "Schrift vergrößern"));
+        UiTests.Press(window, Avalonia.Input.Key.I, RawInputModifiers.Control);
+        UiTests.Press(window, Avalonia.Input.Key.D5, RawInputModifiers.Control);
+        ClickOn(window, UiTests.ToolByTip(window, "Unterstrichen (Strg+U)"));
+        ClickOn(window, UiTests.ToolByTip(window, "Schrift vergrößern"));
         var size = window.GetVisualDescendants().OfType<ComboBox>().First(c => ToolTip.GetTip(c) as string == "Schriftgrad");
         size.SelectedItem = "16";
         Dispatcher.UIThread.RunJobs();
@@ -190,7 +180,7 @@ public class StartTabJobTests
         Assert.True(font.Italic && font.Strikethrough);
         Assert.Equal(XLFontUnderlineValues.Single, font.Underline);
         Assert.Equal(16, font.FontSize);
-        Assert.True(((ToggleButton)Tool(window, "Kursiv (Strg+I)")).IsChecked);
+        Assert.True(((ToggleButton)UiTests.ToolByTip(window, "Kursiv (Strg+I)")).IsChecked);
         window.Close();
     }
 
@@ -205,8 +195,8 @@ public class StartTabJobTests
         box.Focus();
         box.SelectAll();
         window.KeyTextInput("DejaVu Se");
-        Key(window, Avalonia.Input.Key.Down);
-        Key(window, Avalonia.Input.Key.Enter);
+        UiTests.Press(window, Avalonia.Input.Key.Down);
+        UiTests.Press(window, Avalonia.Input.Key.Enter);
         Assert.Equal("DejaVu Serif", ws.Cell("A1").Style.Font.FontName);
 
         UiTests.Type(window, "x");
@@ -220,17 +210,17 @@ public class StartTabJobTests
         var (window, view) = UiTests.Start();
         var ws = view.Document!.Sheets[0].Worksheet;
         // The fill button paints its bar colour before any colour was picked.
-        ClickOn(window, Tool(window, "Füllfarbe"));
+        ClickOn(window, UiTests.ToolByTip(window, "Füllfarbe"));
         Assert.Equal(XLFillPatternValues.Solid, ws.Cell("A1").Style.Fill.PatternType);
         Assert.Equal(XLColor.FromArgb(255, 194, 77), ws.Cell("A1").Style.Fill.BackgroundColor);
 
         var boxes = new List<TextBox>();
         using (Control.LoadedEvent.AddClassHandler<TextBox>((t, _) => boxes.Add(t)))
-            ClickOn(window, Tool(window, "Schriftfarbe – Farbe wählen"));
+            ClickOn(window, UiTests.ToolByTip(window, "Schriftfarbe – Farbe wählen"));
         var hex = boxes.Single(t => t.Text == "#00E5FF");
         hex.Focus();
         hex.Text = "#3366FF";
-        Key(window, Avalonia.Input.Key.Enter);
+        UiTests.Press(window, Avalonia.Input.Key.Enter);
         Assert.Equal(XLColor.FromArgb(0x33, 0x66, 0xFF), ws.Cell("A1").Style.Font.FontColor);
 
         view.View.SelectRange(new CellRange(2, 2, 3, 3));
@@ -245,14 +235,14 @@ public class StartTabJobTests
     {
         var (window, view) = UiTests.Start();
         var ws = view.Document!.Sheets[0].Worksheet;
-        ClickOn(window, Tool(window, "Oben ausrichten"));
-        ClickOn(window, Tool(window, "Zeilenumbruch"));
-        ClickOn(window, Tool(window, "Zentriert"));
+        ClickOn(window, UiTests.ToolByTip(window, "Oben ausrichten"));
+        ClickOn(window, UiTests.ToolByTip(window, "Zeilenumbruch"));
+        ClickOn(window, UiTests.ToolByTip(window, "Zentriert"));
         Assert.Equal(XLAlignmentVerticalValues.Top, ws.Cell("A1").Style.Alignment.Vertical);
         Assert.True(ws.Cell("A1").Style.Alignment.WrapText);
 
         // A centred cell is indented from the left, as in Excel, instead of failing.
-        ClickOn(window, Tool(window, "Einzug vergrößern"));
+        ClickOn(window, UiTests.ToolByTip(window, "Einzug vergrößern"));
         Assert.Equal(XLAlignmentHorizontalValues.Left, ws.Cell("A1").Style.Alignment.Horizontal);
         Assert.Equal(1, ws.Cell("A1").Style.Alignment.Indent);
         Assert.False(UiTests.Shows(window, "indents"));
@@ -289,7 +279,7 @@ public class StartTabJobTests
         box.SelectedItem = box.Items.OfType<NumberFormatPreset>().First(p => p.Name == "Prozent");
         Dispatcher.UIThread.RunJobs();
         Assert.Equal("25,60%", sheet.GetVisual(1, 1).Text);
-        ClickOn(window, Tool(window, "Dezimalstelle entfernen"));
+        ClickOn(window, UiTests.ToolByTip(window, "Dezimalstelle entfernen"));
         Assert.Equal("25,6%", sheet.GetVisual(1, 1).Text);
         window.Close();
     }
@@ -301,7 +291,7 @@ public class StartTabJobTests
         var ws = view.Document!.Sheets[0].Worksheet;
         UiTests.Type(window, "1234,5");
         view.View.SelectCell(1, 1);
-        Key(window, Avalonia.Input.Key.D1, RawInputModifiers.Control);
+        UiTests.Press(window, Avalonia.Input.Key.D1, RawInputModifiers.Control);
         var panel = window.GetVisualDescendants().OfType<FormatCellsPanel>().Single();
         T In<T>(Func<T, bool> match) where T : Control =>
             panel.GetVisualDescendants().OfType<T>().First(c => c.IsEffectivelyVisible && match(c));
@@ -322,7 +312,7 @@ public class StartTabJobTests
             ClickOn(window, In<Button>(b => b.Content as string == "Füllfarbe wählen …"));
         var hex = boxes.Single(t => t.Text == "#00E5FF");
         hex.Focus();
-        Key(window, Avalonia.Input.Key.Enter);
+        UiTests.Press(window, Avalonia.Input.Key.Enter);
         UiTests.Click(window, "OK");
 
         var style = ws.Cell("A1").Style;
@@ -345,8 +335,8 @@ public class StartTabJobTests
         UiTests.Type(window, "1");
         UiTests.Type(window, "2");
         view.View.SelectRange(new CellRange(1, 1, 2, 1));
-        Key(window, Avalonia.Input.Key.B, RawInputModifiers.Control);
-        Key(window, Avalonia.Input.Key.Delete);
+        UiTests.Press(window, Avalonia.Input.Key.B, RawInputModifiers.Control);
+        UiTests.Press(window, Avalonia.Input.Key.Delete);
         Assert.True(ws.Cell("A1").Value.IsBlank);
         Assert.True(ws.Cell("A1").Style.Font.Bold);
         MenuEntry(window, "Inhalte/Formate löschen", "Formate löschen");
@@ -402,7 +392,7 @@ public class StartTabJobTests
         view.View.SelectCell(1, 2);
         UiTests.Type(window, "=A1*2");
         view.View.SelectRange(new CellRange(1, 2, 4, 2));
-        Key(window, Avalonia.Input.Key.D, RawInputModifiers.Control);
+        UiTests.Press(window, Avalonia.Input.Key.D, RawInputModifiers.Control);
         Assert.Equal("A4*2", ws.Cell("B4").FormulaA1);
         window.Close();
     }
@@ -414,16 +404,16 @@ public class StartTabJobTests
         var ws = view.Document!.Sheets[0].Worksheet;
         UiTests.Type(window, "a");
         UiTests.Type(window, "b");
-        ClickOn(window, Tool(window, "Rückgängig: Eingabe in A2 (Strg+Z)"));
+        ClickOn(window, UiTests.ToolByTip(window, "Rückgängig: Eingabe in A2 (Strg+Z)"));
         Assert.True(ws.Cell("A2").Value.IsBlank);
         Assert.Same(view.View, Focused(window));
-        Key(window, Avalonia.Input.Key.Y, RawInputModifiers.Control);
+        UiTests.Press(window, Avalonia.Input.Key.Y, RawInputModifiers.Control);
         Assert.Equal("b", ws.Cell("A2").GetText());
 
-        Key(window, Avalonia.Input.Key.C, RawInputModifiers.Control);
+        UiTests.Press(window, Avalonia.Input.Key.C, RawInputModifiers.Control);
         await Settle();
         view.View.SelectCell(1, 3);
-        ClickOn(window, Tool(window, "Einfügen (Strg+V)"));
+        ClickOn(window, UiTests.ToolByTip(window, "Einfügen (Strg+V)"));
         await Settle();
         Assert.Equal("b", ws.Cell("C1").GetText());
         Assert.Same(view.View, Focused(window));

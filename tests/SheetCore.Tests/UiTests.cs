@@ -35,6 +35,16 @@ public class UiTests
         window.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.IsEffectivelyVisible
             && (b.Content as string == text || b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text)));
 
+    /// <summary>A ribbon or header tool by its tooltip.</summary>
+    internal static Button ToolByTip(Window window, string tip) =>
+        window.GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible && ToolTip.GetTip(b) as string == tip);
+
+    internal static void Press(Window window, Key key, RawInputModifiers mods = RawInputModifiers.None)
+    {
+        window.KeyPress(key, mods, PhysicalKey.None, null);
+        Dispatcher.UIThread.RunJobs();
+    }
+
     internal static void Click(Window window, string text)
     {
         var button = FindButton(window, text);
