@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using ClosedXML.Excel;
 
@@ -445,7 +446,8 @@ public sealed partial class WorkbookDocument
     // MARK: - CSV
 
     /// <summary>Neue Mappe aus einer CSV-/TXT-Datei: Kodierung (UTF-8, UTF-16 mit BOM, sonst Windows-1252) und
-    /// Trennzeichen (; , Tab) werden erkannt, jedes Feld wird wie eine Eingabe in der Kultur gelesen.</summary>
+    /// Trennzeichen (; , Tab) werden erkannt, jedes Feld wird wie eine Eingabe in der Kultur gelesen
+    /// (Zahlen mit '.' als Dezimalzeichen, wenn das Trennzeichen das Dezimalzeichen der Kultur ist).</summary>
     public static WorkbookDocument FromCsv(string path)
     {
         string text = DecodeText(File.ReadAllBytes(path));
@@ -455,10 +457,20 @@ public sealed partial class WorkbookDocument
         };
         var ws = doc.Workbook.AddWorksheet(SheetNameFromFile(path));
         doc.Sheets.Add(new SheetModel(doc, ws, new SheetLayout()));
-        var rows = ParseCsv(text, DetectSeparator(text));
+        char separator = DetectSeparator(text);
+        // In a file separated by the culture's decimal mark (',' in German), a number written
+        // without that mark has '.' as its decimal point; a quoted "1,5" is still read in the culture.
+        bool pointDecimals = separator.ToString() == doc.Culture.NumberFormat.NumberDecimalSeparator;
+        var rows = ParseCsv(text, separator);
         for (int r = 0; r < rows.Count && r < A1.MaxRows; r++)
             for (int c = 0; c < rows[r].Count && c < A1.MaxCols; c++)
-                if (rows[r][c].Length > 0) doc.WriteInput(ws.Cell(r + 1, c + 1), rows[r][c]);
+            {
+                string field = rows[r][c];
+                if (pointDecimals && !field.Contains(separator)
+                    && double.TryParse(field, NumberStyles.Float, CultureInfo.InvariantCulture, out double number) && double.IsFinite(number))
+                    ws.Cell(r + 1, c + 1).Value = number;
+                else if (field.Length > 0) doc.WriteInput(ws.Cell(r + 1, c + 1), field);
+            }
         return doc;
     }
 

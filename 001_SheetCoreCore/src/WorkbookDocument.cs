@@ -70,13 +70,23 @@ public sealed partial class WorkbookDocument : IDisposable
     {
         Dictionary<string, SheetLayout> layouts;
         List<string> notes;
+        List<(string Sheet, string Cell, string Text)> plainComments;
         using (var stream = File.OpenRead(path))
         {
             layouts = SheetLayoutReader.Read(stream);
             stream.Position = 0;
             notes = PackageInspector.Inspect(stream);
+            stream.Position = 0;
+            plainComments = CommentTextReader.Read(stream);
         }
         var doc = new WorkbookDocument(new XLWorkbook(path), Path.GetFullPath(path)) { Warnings = notes };
+        foreach (var (sheet, cell, text) in plainComments)
+            if (doc.Workbook.TryGetWorksheet(sheet, out var commented) && commented.Cell(cell) is { HasComment: true } c && c.GetComment().Text.Length == 0)
+                c.GetComment().AddText(text);
+        // Files written without computed values ask for a full calculation on load.
+        if (doc.Workbook.FullCalculationOnLoad)
+            try { doc.Workbook.RecalculateAllFormulas(); }
+            catch (InvalidOperationException) { /* a circular reference: each cell shows what it can */ }
         foreach (var ws in doc.Workbook.Worksheets)
         {
             doc.Sheets.Add(new SheetModel(doc, ws, layouts.GetValueOrDefault(ws.Name) ?? new SheetLayout()));
@@ -85,7 +95,7 @@ public sealed partial class WorkbookDocument : IDisposable
         return doc;
     }
 
-    /// <summary>Speichert als .xlsx: Größen und Ausblendungen aus dem Layout, fixierte Bereiche und das aktive Blatt.</summary>
+    /// <summary>Speichert als .xlsx: Größen und Ausblendungen aus dem Layout, Zoom, fixierte Bereiche und das aktive Blatt.</summary>
     public void Save(string path, SheetModel? activeSheet)
     {
         foreach (var sheet in Sheets)
@@ -119,6 +129,7 @@ public sealed partial class WorkbookDocument : IDisposable
                 if (layout.HasCustomRowHeight(r)) ws.Row(r).Height = SheetLayout.PixelsToPoints(layout.GetRawRowHeight(r));
                 if (layout.IsRowHidden(r)) ws.Row(r).Hide();
             }
+            ws.SheetView.ZoomScale = (int)Math.Round(sheet.Zoom * 100);
             if (sheet.FrozenRows > 0 || sheet.FrozenColumns > 0) ws.SheetView.Freeze(sheet.FrozenRows, sheet.FrozenColumns);
             else ws.SheetView.SplitRow = ws.SheetView.SplitColumn = 0;
             ws.TabSelected = ws.TabActive = sheet == activeSheet;

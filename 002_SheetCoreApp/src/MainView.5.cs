@@ -69,7 +69,8 @@ public sealed partial class MainView : UserControl
                 // behind the box.
                 e.Handled = true;
             };
-            FontFamilyBox.DropDownClosed += (_, _) =>
+            // Posted: a click in the list closes it before the box takes the clicked name as SelectedItem.
+            FontFamilyBox.DropDownClosed += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             {
                 // _updatingUi is set while the UI mirrors the current cell, and selection events
                 // then must not write back as user edits. DropDownClosed also fires when nothing
@@ -82,7 +83,7 @@ public sealed partial class MainView : UserControl
                     // afterwards.
                     if (!_mobile) Avalonia.Threading.Dispatcher.UIThread.Post(() => GridView.Focus());
                 }
-            };
+            });
             FontSizeBox = new ComboBox { Width = 76, ItemsSource = FontSizes.Select(s => s.ToString(System.Globalization.CultureInfo.CurrentCulture)).ToList(), VerticalAlignment = VerticalAlignment.Center };
             ToolTip.SetTip(FontSizeBox, "Schriftgrad");
             FontSizeBox.SelectionChanged += (_, _) =>

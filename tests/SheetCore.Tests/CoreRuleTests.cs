@@ -1,5 +1,7 @@
 using System.Globalization;
 using ClosedXML.Excel;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
 using SheetCore.Core;
 using Xunit;
 
@@ -143,6 +145,7 @@ public class CoreRuleTests
                 sheet.Layout.SetColumnWidth(2, 120);
                 sheet.Layout.SetRowHeight(2, 30);
                 sheet.Layout.SetRowHidden(4, true);
+                sheet.Zoom = 1.3;
                 doc.Sheets.Add(new SheetModel(doc, doc.Workbook.AddWorksheet("Tabelle2"), new SheetLayout()));
                 doc.Save(path, doc.Sheets[1]);
                 Assert.False(doc.IsDirty);
@@ -161,12 +164,64 @@ public class CoreRuleTests
             Assert.Equal(30, s.Layout.GetRowHeight(2));
             Assert.True(s.Layout.IsRowHidden(4));
             Assert.False(s.Layout.IsRowHidden(3));
+            Assert.Equal((1.3, 1.0), (s.Zoom, back.Sheets[1].Zoom));
             // Only the columns in use or sized are written, not all 16384.
             using (var zip = System.IO.Compression.ZipFile.OpenRead(path))
             using (var xml = new StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml")!.Open()))
                 Assert.DoesNotContain("max=\"16384\"", xml.ReadToEnd());
         }
         finally { File.Delete(path); }
+    }
+
+    /// <summary>A workbook as other programs write it: formulas with empty values and a full
+    /// calculation asked for on load, a comment whose text has no runs.</summary>
+    private static string ForeignWorkbook()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("sheetcore-foreign-").FullName, "fremd.xlsx");
+        using (var wb = new XLWorkbook())
+        {
+            var ws = wb.AddWorksheet("Daten");
+            ws.Cell("A1").Value = 2;
+            ws.Cell("A2").Value = 3;
+            ws.Cell("A3").Value = 4;
+            ws.Cell("B1").FormulaA1 = "SUM(A1:A3)";
+            ws.Cell("B2").FormulaA1 = "B1*10";
+            ws.Cell("D4").CreateComment().AddText("x");
+            wb.AddWorksheet("Zwei").Cell("A1").FormulaA1 = "Daten!B1+1";
+            wb.SaveAs(path);
+        }
+        using var pkg = SpreadsheetDocument.Open(path, true);
+        var book = pkg.WorkbookPart!;
+        book.Workbook.CalculationProperties = new CalculationProperties { FullCalculationOnLoad = true };
+        foreach (var cell in book.WorksheetParts.SelectMany(p => p.Worksheet.Descendants<Cell>()).Where(c => c.CellFormula != null))
+            cell.CellValue = new CellValue("");
+        var comment = book.WorksheetParts.First(p => p.WorksheetCommentsPart != null).WorksheetCommentsPart!.Comments.Descendants<Comment>().Single();
+        comment.CommentText = new CommentText(new Text("Aus Datei"));
+        return path;
+    }
+
+    [Fact]
+    public void Formulas_without_values_are_computed_on_open_and_after_input()
+    {
+        using var doc = WorkbookDocument.Open(ForeignWorkbook());
+        var (data, other) = (doc.Sheets[0], doc.Sheets[1]);
+        Assert.Equal(("9", "90", "10"), (data.GetVisual(1, 2).Text, data.GetVisual(2, 2).Text, other.GetVisual(1, 1).Text));
+        doc.SetCellInput(data, 1, 1, "12");
+        Assert.Equal(("19", "190", "20"), (data.GetVisual(1, 2).Text, data.GetVisual(2, 2).Text, other.GetVisual(1, 1).Text));
+    }
+
+    [Fact]
+    public void Comment_text_without_runs_is_shown_and_saved()
+    {
+        var path = ForeignWorkbook();
+        using (var doc = WorkbookDocument.Open(path))
+        {
+            var sheet = doc.Sheets[0];
+            Assert.Equal(("Aus Datei", "Aus Datei"), (doc.GetComment(sheet, 4, 4), sheet.GetVisual(4, 4).Comment));
+            doc.Save(path, sheet);
+        }
+        using var back = new XLWorkbook(path);
+        Assert.Equal("Aus Datei", back.Worksheet(1).Cell("D4").GetComment().Text);
     }
 
     [Fact]

@@ -205,6 +205,29 @@ public class StartTabJobTests
     }
 
     [AvaloniaFact]
+    public void Font_clicked_in_the_list_is_applied()
+    {
+        var (window, view) = UiTests.Start();
+        var ws = view.Document!.Sheets[0].Worksheet;
+        var names = window.GetVisualDescendants().OfType<AutoCompleteBox>().First(b => ToolTip.GetTip(b) as string == "Schriftart");
+        names.ItemsSource = new[] { "Calibri", "DejaVu Sans", "DejaVu Serif" };
+        var box = names.GetVisualDescendants().OfType<TextBox>().First();
+        box.Focus();
+        box.SelectAll();
+        window.KeyTextInput("DejaVu S");
+        Dispatcher.UIThread.RunJobs();
+        var list = names.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.Popup>().First().Child!;
+        var item = list.GetVisualDescendants().OfType<ListBoxItem>().First(i => i.Content as string == "DejaVu Sans");
+        var root = TopLevel.GetTopLevel(item)!;
+        var p = item.TranslatePoint(new Point(item.Bounds.Width / 2, item.Bounds.Height / 2), root)!.Value;
+        root.MouseDown(p, MouseButton.Left);
+        root.MouseUp(p, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("DejaVu Sans", ws.Cell("A1").Style.Font.FontName);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void Colour_palettes_borders_and_the_fill_button()
     {
         var (window, view) = UiTests.Start();

@@ -258,6 +258,16 @@ public class StructureTests
             using (var doc = WorkbookDocument.FromCsv(ansi))
                 Assert.Equal(("Müller", "Bonn, Rhein"), (V(doc.Sheets[0], "A2").GetText(), V(doc.Sheets[0], "B3").GetText()));
 
+            // Separated by the German decimal mark: '.' is the decimal point, quoted fields are read in the culture.
+            string comma = Path.Combine(dir, "preise.csv");
+            File.WriteAllText(comma, "Item,Price,Qty\nA,3.5,2\nB,10.25,\"1,5\"\nC,1000.5,01.02.2024\n");
+            using (var doc = WorkbookDocument.FromCsv(comma))
+            {
+                var s = doc.Sheets[0];
+                Assert.Equal((3.5, 10.25, 1000.5), (V(s, "B2").GetNumber(), V(s, "B3").GetNumber(), V(s, "B4").GetNumber()));
+                Assert.Equal((1.5, new DateTime(2024, 2, 1)), (V(s, "C3").GetNumber(), V(s, "C4").GetDateTime()));
+            }
+
             string tabs = Path.Combine(dir, "liste.txt");
             File.WriteAllText(tabs, "a,b\tc;d\n1\t2\n");
             using (var doc = WorkbookDocument.FromCsv(tabs))
