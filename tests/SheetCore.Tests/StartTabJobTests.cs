@@ -185,45 +185,32 @@ public class StartTabJobTests
     }
 
     [AvaloniaFact]
-    public void Font_picked_from_the_list_gives_the_keyboard_back_to_the_grid()
+    public void Font_picked_from_the_list_by_keyboard_or_click_is_applied()
     {
         var (window, view) = UiTests.Start();
         var ws = view.Document!.Sheets[0].Worksheet;
         var names = window.GetVisualDescendants().OfType<AutoCompleteBox>().First(b => ToolTip.GetTip(b) as string == "Schriftart");
         names.ItemsSource = new[] { "Calibri", "DejaVu Sans", "DejaVu Serif" };
         var box = names.GetVisualDescendants().OfType<TextBox>().First();
-        box.Focus();
-        box.SelectAll();
-        window.KeyTextInput("DejaVu Se");
+        void TypeInBox(string text)
+        {
+            box.Focus();
+            box.SelectAll();
+            window.KeyTextInput(text);
+            Dispatcher.UIThread.RunJobs();
+        }
+        TypeInBox("DejaVu Se");
         UiTests.Press(window, Avalonia.Input.Key.Down);
         UiTests.Press(window, Avalonia.Input.Key.Enter);
         Assert.Equal("DejaVu Serif", ws.Cell("A1").Style.Font.FontName);
-
+        // The keyboard is back in the grid.
         UiTests.Type(window, "x");
         Assert.Equal("x", ws.Cell("A1").GetText());
-        window.Close();
-    }
 
-    [AvaloniaFact]
-    public void Font_clicked_in_the_list_is_applied()
-    {
-        var (window, view) = UiTests.Start();
-        var ws = view.Document!.Sheets[0].Worksheet;
-        var names = window.GetVisualDescendants().OfType<AutoCompleteBox>().First(b => ToolTip.GetTip(b) as string == "Schriftart");
-        names.ItemsSource = new[] { "Calibri", "DejaVu Sans", "DejaVu Serif" };
-        var box = names.GetVisualDescendants().OfType<TextBox>().First();
-        box.Focus();
-        box.SelectAll();
-        window.KeyTextInput("DejaVu S");
-        Dispatcher.UIThread.RunJobs();
+        TypeInBox("DejaVu S");
         var list = names.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.Popup>().First().Child!;
-        var item = list.GetVisualDescendants().OfType<ListBoxItem>().First(i => i.Content as string == "DejaVu Sans");
-        var root = TopLevel.GetTopLevel(item)!;
-        var p = item.TranslatePoint(new Point(item.Bounds.Width / 2, item.Bounds.Height / 2), root)!.Value;
-        root.MouseDown(p, MouseButton.Left);
-        root.MouseUp(p, MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
-        Assert.Equal("DejaVu Sans", ws.Cell("A1").Style.Font.FontName);
+        ClickOn(window, list.GetVisualDescendants().OfType<ListBoxItem>().First(i => i.Content as string == "DejaVu Sans"));
+        Assert.Equal("DejaVu Sans", ws.Cell("A2").Style.Font.FontName);
         window.Close();
     }
 
