@@ -155,9 +155,9 @@ public static partial class CellInputParser
     private static bool LooksLikeFormula(string input)
     {
         if (input.Length < 2) return false;
-        // The second character must be a letter, so a signed number such as "-1250,50" never
-        // matches. "-A1" and "+AB12" match; "-ABCD1" does not.
-        return char.IsLetter(input[1]) && System.Text.RegularExpressions.Regex.IsMatch(input, @"^[+-]\$?[A-Za-z]{1,3}\$?\d");
+        // The second character must be a letter or '$', so a signed number such as "-1250,50"
+        // never matches. "-A1", "+AB12", "-$A$1" and "-SUMME(" match; "-ABCD1" does not.
+        return (char.IsLetter(input[1]) || input[1] == '$') && System.Text.RegularExpressions.Regex.IsMatch(input, @"^[+-](\$?[A-Za-z]{1,3}\$?\d|\p{L}[\p{L}\d._]*\()");
     }
 
     public static bool IsTrueWord(string s) => s.Equals("WAHR", StringComparison.OrdinalIgnoreCase) || s.Equals("TRUE", StringComparison.OrdinalIgnoreCase);

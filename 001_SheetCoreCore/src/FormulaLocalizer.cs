@@ -384,7 +384,8 @@ public static class FormulaLocalizer
             if (IsIdentStart(ch))
             {
                 int q = i;
-                while (q < f.Length && IsIdentChar(f[q])) q++;
+                // Inside array braces '.' is the German column separator, so it ends the word.
+                while (q < f.Length && IsIdentChar(f[q]) && !(braceDepth > 0 && f[q] == '.')) q++;
                 string ident = f[i..q];
 
                 int k = q;
@@ -472,8 +473,8 @@ public static class FormulaLocalizer
 
     private static bool IsIdentStart(char ch) => char.IsLetter(ch) || ch == '_' || ch == '\\' || ch == '$';
     /// <summary>
-    /// '.' counts as part of a word, so dotted names like STABW.S and the "_xlfn." prefix are read
-    /// whole.
+    /// '.' counts as part of a word outside array braces, so dotted names like STABW.S and the
+    /// "_xlfn." prefix are read whole.
     /// </summary>
     private static bool IsIdentChar(char ch) => char.IsLetterOrDigit(ch) || ch == '_' || ch == '.' || ch == '\\' || ch == '$';
 

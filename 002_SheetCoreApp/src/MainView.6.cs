@@ -474,8 +474,8 @@ public sealed partial class MainView
 
         if (GridView.IsEditing) GridView.CancelEdit(); // sonst schreibt der Edit später in ein totes Blatt
         // Read before DeleteSheet, because afterwards IndexOf would return -1 for the removed
-        // sheet.
-        int index = doc.Sheets.IndexOf(sheet);
+        // sheet. Only visible sheets count, as in the list the target is taken from.
+        int index = doc.Sheets.Where(s => !s.IsHidden).ToList().IndexOf(sheet);
         // Kopierzustand hängt am Blatt: nach seinem Entfernen würde die nächste Einfügung ins Leere gehen –
         // die Kopie vorher verwerfen.
         if (_clipboard?.SourceSheet == sheet) { _clipboard = null; GridView.SetCopyMarquee(null, null); }
@@ -483,7 +483,7 @@ public sealed partial class MainView
         {
             doc.DeleteSheet(sheet);
             List<SheetModel> visible = doc.Sheets.Where(s => !s.IsHidden).ToList();
-            // index is the deleted sheet's position in the full list, hidden sheets included. With
+            // index is the deleted sheet's position among the visible sheets. With
             // three visible sheets A, B, C, deleting B (index 1) leaves [A, C] and lands on C,
             // which moved into B's slot. Deleting C (index 2) gives Min(2, 1) = 1 and lands on B.
             // With no visible sheet left the index becomes -1, both lookups yield null and no

@@ -246,10 +246,11 @@ public sealed partial class MainView : UserControl
         {
             // The sort key is the active column clamped into the range. An active column H with
             // range B:D sorts by D.
-            doc.Sort(sheet, range, Math.Clamp(active.Col, range.Col1, range.Col2), ascending, header);
+            int key = Math.Clamp(active.Col, range.Col1, range.Col2);
+            doc.Sort(sheet, range, key, ascending, header);
             GridView.SelectRange(range, active);
             SetStatus($"Bereich {range} {(ascending ? "aufsteigend" : "absteigend")} nach Spalte "
-                      + $"{SheetCore.Core.A1.ColumnName(active.Col)} sortiert" + (header ? " (erste Zeile als Überschrift erkannt)." : "."));
+                      + $"{SheetCore.Core.A1.ColumnName(key)} sortiert" + (header ? " (erste Zeile als Überschrift erkannt)." : "."));
         });
     }
 

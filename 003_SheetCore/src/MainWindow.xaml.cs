@@ -1789,9 +1789,10 @@ public partial class MainWindow : Window
         {
             // The active column is the sort key, clamped into the range when the active cell lies
             // outside it.
-            doc.Sort(sheet, range, Math.Clamp(active.Col, range.Col1, range.Col2), ascending, header);
+            int key = Math.Clamp(active.Col, range.Col1, range.Col2);
+            doc.Sort(sheet, range, key, ascending, header);
             GridView.SelectRange(range, active);
-            StatusText.Text = $"Bereich {range} {(ascending ? "aufsteigend" : "absteigend")} nach Spalte {A1.ColumnName(active.Col)} sortiert"
+            StatusText.Text = $"Bereich {range} {(ascending ? "aufsteigend" : "absteigend")} nach Spalte {A1.ColumnName(key)} sortiert"
                 + (header ? " (erste Zeile als Überschrift erkannt)." : ".");
         });
     }
@@ -2335,7 +2336,7 @@ public partial class MainWindow : Window
             return;
         if (GridView.IsEditing) GridView.CancelEdit();
 
-        int index = _doc.Sheets.IndexOf(sheet);
+        int index = _doc.Sheets.Where(s => !s.IsHidden).ToList().IndexOf(sheet);
         // A copy taken from the sheet being deleted is dropped, along with its marquee.
         if (_clipboard?.SourceSheet == sheet)
         {

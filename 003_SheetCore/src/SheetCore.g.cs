@@ -24,7 +24,7 @@ namespace SheetCore {
             DispatcherUnhandledException += OnUnhandledException;
             CompanyBranding.Initialize();
             LoadTheme(AppSettings.Load().Theme);
-            EventManager.RegisterClassHandler(typeof(TabItem), PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(OnTabItemMouseDown));
+            EventManager.RegisterClassHandler(typeof(TabItem), UIElement.PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(OnTabItemMouseDown));
             var win = new MainWindow(e.Args.FirstOrDefault(File.Exists));
             MainWindow = win;
             win.Show();

@@ -71,6 +71,9 @@ public class CoreRuleTests
         var formula = CellInputParser.Parse("=SUMME(A1;A2)", De, FormulaLanguage.German);
         Assert.Equal(InputKind.Formula, formula.Kind);
         Assert.Contains("SUM(A1,A2)", formula.Formula);
+        // A leading minus before a function or an absolute reference starts a formula too.
+        Assert.Equal("-SUM(A1:A3)", CellInputParser.Parse("-SUMME(A1:A3)", De, FormulaLanguage.German).Formula);
+        Assert.Equal(InputKind.Formula, CellInputParser.Parse("-$A$1", De, FormulaLanguage.German).Kind);
 
         Assert.Equal(InputKind.Text, CellInputParser.Parse("Hallo", De, FormulaLanguage.German).Kind);
     }
@@ -82,6 +85,7 @@ public class CoreRuleTests
         Assert.Equal("SUM(A1:A3,1.5)", FormulaLocalizer.ToInvariant("SUMME(A1:A3;1,5)", FormulaLanguage.German));
         Assert.Equal("WENN(A1=\"a;b\";1;0)", FormulaLocalizer.ToLocal("IF(A1=\"a;b\",1,0)", FormulaLanguage.German));
         Assert.Equal("#NV", FormulaLocalizer.LocalizeError("#N/A", FormulaLanguage.German));
+        Assert.Equal("COLUMNS({TRUE,FALSE;1,2})", FormulaLocalizer.ToInvariant("SPALTEN({WAHR.FALSCH;1.2})", FormulaLanguage.German));
     }
 
     [Fact]

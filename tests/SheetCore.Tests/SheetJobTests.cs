@@ -202,8 +202,15 @@ public class SheetJobTests
         Assert.Equal(new CellPos(1, 1), view.View.ActiveCell);
 
         UiTests.Press(window, Key.H, RawInputModifiers.Control);
+        var replace = window.GetVisualDescendants().OfType<TextBox>().First(t => t.IsEffectivelyVisible && t.Watermark == "Ersetzen durch …");
+        // A replacement the cell can't hold leaves its error on show.
+        view.Document!.SetCellInput(sheet, 1, 3, new string('a', 20000));
+        view.View.SelectCell(1, 3);
+        replace.Text = "aa";
+        UiTests.Click(window, "Ersetzen");
+        Assert.True(UiTests.Shows(window, "32,767"));
         UiKitButton(window, "Ganze Zelle").SetValue(ToggleButton.IsCheckedProperty, true);
-        window.GetVisualDescendants().OfType<TextBox>().First(t => t.IsEffectivelyVisible && t.Watermark == "Ersetzen durch …").Text = "Z";
+        replace.Text = "Z";
         UiTests.Click(window, "Alle");
         Assert.True(UiTests.Shows(window, "2 Zelle(n) ersetzt."));
         Assert.Equal("Z", sheet.Worksheet.Cell("A3").GetString());
@@ -358,6 +365,11 @@ public class SheetJobTests
         Assert.True(view.View.ActiveCell.Row > 4);
         UiTests.Press(window, Key.A, RawInputModifiers.Control);
         Assert.True(view.View.Selection.IsFullRows && view.View.Selection.IsFullColumns);
+        // Enter in a selection steps out of a merged active cell.
+        view.Document!.MergeCells(view.View.Sheet!, new CellRange(1, 1, 2, 1), false);
+        view.View.SelectRange(new CellRange(1, 1, 3, 2), new CellPos(1, 1));
+        UiTests.Press(window, Key.Enter);
+        Assert.Equal(new CellPos(3, 1), view.View.ActiveCell);
         window.Close();
     }
 }

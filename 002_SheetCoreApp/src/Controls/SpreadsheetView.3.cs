@@ -602,6 +602,13 @@ namespace SheetCore.App.Controls
             var range = sheet.Selection;
             var cur = sheet.ActiveCell;
             int r = cur.Row, c = cur.Col;
+            // As in MoveActive, a merged active cell is left from its edge in the direction of
+            // travel.
+            if (sheet.GetMergeAt(r, c) is { } from)
+            {
+                if (dr > 0) r = from.Row2;
+                if (dc > 0) c = from.Col2;
+            }
             if (dr != 0)
             {
                 r += dr;

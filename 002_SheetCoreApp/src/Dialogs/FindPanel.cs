@@ -220,9 +220,9 @@ public sealed class FindPanel : Border
             if (doc.ReplaceInCell(_view.Sheet, _view.ActiveCell, Options(), _replace.Text ?? ""))
                 _status.Text = $"{_view.ActiveCell} ersetzt.";
         }
-        catch (Exception ex) { _status.Text = ex.Message; }
-        // This runs even when nothing was replaced or the replace threw. Pressing Replace on a
-        // non-matching cell therefore just moves to the next match.
+        catch (Exception ex) { _status.Text = ex.Message; return; }
+        // This runs even when nothing was replaced. Pressing Replace on a non-matching cell
+        // therefore just moves to the next match; after an error its message stays shown.
         Find(true);
     }
 

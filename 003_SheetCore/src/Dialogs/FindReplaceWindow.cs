@@ -207,8 +207,10 @@ public sealed class FindReplaceWindow : NeonWindow
         {
             // Errors from replacing are shown as status text instead of leaving the window.
             _status.Text = ex.Message;
+            return;
         }
-        // Always moves on to the next match, even after a failed replacement.
+        // Moves on to the next match, also when nothing was replaced; after an error its message
+        // stays.
         Find(true);
     }
 
