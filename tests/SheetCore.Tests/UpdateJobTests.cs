@@ -32,8 +32,8 @@ public class UpdateJobTests
 
         UiTests.Click(window, "DATEI");
         UiTests.Click(window, "Nach Updates suchen");
-        await UiTests.WaitFor(() => UiTests.FindButton(window, "Jetzt installieren") is not null);
-        Assert.True(UiTests.Shows(window, "SheetCore 1.1.0 ist verfügbar"));
+        // The message sits in a scroll viewer, so it is in the tree one layout pass after the buttons.
+        await UiTests.WaitFor(() => UiTests.Shows(window, "SheetCore 1.1.0 ist verfügbar"));
         UiTests.Click(window, "Jetzt installieren");
         await UiTests.WaitFor(() => UiTests.Shows(window, "Die neue Version wurde nach"));
 
