@@ -62,8 +62,7 @@ public static partial class CellInputParser
             // Only '=' is removed; a leading '+' or '-' stays in the body, so "-A1" is passed on
             // as "-A1".
             string body = input[0] == '=' ? input[1..] : input;
-            string normalized = FormulaLocalizer.ToInvariant(body, language);
-            return new ParsedInput(InputKind.Formula, input) { Formula = normalized };
+            return new ParsedInput(InputKind.Formula, input) { Formula = FormulaLocalizer.ToInvariant(body, language) };
         }
 
         // Führendes Hochkomma erzwingt Text (z. B. '=kein formel oder '01234). Nur vor einem

@@ -28,8 +28,7 @@ public static class NumberFormatPreview
                 if (!string.IsNullOrEmpty(code)) cell.Style.NumberFormat.Format = code;
                 else cell.Style.NumberFormat.NumberFormatId = id;
                 cell.Value = value;
-                var text = CellVisualFactory.GetDisplayText(cell, culture, FormulaLanguage.German).Item1;
-                return text;
+                return CellVisualFactory.GetDisplayText(cell, culture, FormulaLanguage.German).Text;
             }
             catch (Exception ex)
             {

@@ -76,8 +76,8 @@ internal static class SheetLayoutReader
                     }
                     if (min >= 1 && max >= min)
                     {
-                        // Caps the span at 16384, the last column a sheet can have.
-                        max = Math.Min(max, 16384);
+                        // Caps the span at the last column a sheet can have.
+                        max = Math.Min(max, A1.MaxCols);
                         // Sehr breite Spannen nicht Spalte für Spalte speichern: eine sichtbare Breite gilt
                         // dann als Standardbreite, nur eine Ausblendung wird je Spalte übernommen.
                         if (max - min > 2000)
