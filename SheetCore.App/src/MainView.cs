@@ -52,7 +52,7 @@ public sealed partial class MainView : UserControl
         // beneath. Selecting row 5 unhides rows 4 to 6.
         if (sel.RowCount == 1 && r1 > 1) r1--; // gängige Excel-Geste: Einblenden prüft die Nachbarzeile
         // The end is capped at row 1048576, so the +1 never goes past the last sheet row.
-        Run(() => doc.SetRowsHidden(sheet, r1, Math.Min(r2 + 1, 1048576), false));
+        Run(() => doc.SetRowsHidden(sheet, r1, Math.Min(r2 + 1, SheetCore.Core.A1.MaxRows), false));
     }
 
     private void OnHideColumns()
@@ -72,7 +72,7 @@ public sealed partial class MainView : UserControl
         // Same neighbour rule as for rows: selecting column E alone unhides D to F.
         if (sel.ColCount == 1 && c1 > 1) c1--;
         // The end is capped at column 16384, the last sheet column.
-        Run(() => doc.SetColumnsHidden(sheet, c1, Math.Min(c2 + 1, 16384), false));
+        Run(() => doc.SetColumnsHidden(sheet, c1, Math.Min(c2 + 1, SheetCore.Core.A1.MaxCols), false));
     }
 
     private void OnClear(SheetCore.Core.ClearMode mode)
@@ -136,7 +136,7 @@ public sealed partial class MainView : UserControl
         int targetRow = sel.Row2 + 1;
         // If the selection already ends at the last sheet row, there is no row for the totals and
         // nothing is written.
-        if (targetRow > 1048576) return;
+        if (targetRow > SheetCore.Core.A1.MaxRows) return;
         string first = $"{function}({SheetCore.Core.A1.Format(sel.Row1, sel.Col1)}:{SheetCore.Core.A1.Format(sel.Row2, sel.Col1)})";
         Run(() =>
         {

@@ -49,7 +49,7 @@ public static class ColorPalette
 
         StackPanel panel = new() { Margin = new Thickness(2) };
         // im Ribbon (large) größere Farbfelder
-        double cell = large ? 28 : 20;
+        double swatchSize = large ? 28 : 20;
         // With a null label nothing calls Pick(null), so onPick only ever receives a colour.
         if (noneLabel is not null)
         {
@@ -67,18 +67,18 @@ public static class ColorPalette
         }
 
         panel.Children.Add(Caption("DESIGNFARBEN"));
-        panel.Children.Add(Row(ThemeBase, Pick, cell));
+        panel.Children.Add(Row(ThemeBase, Pick, swatchSize));
         // Five tint rows come from the same ten theme colours, so each column stays one colour
         // family from light to dark.
         foreach (double tint in Tints)
         {
-            panel.Children.Add(Row(ThemeBase.Select(c => ColorResolver.ApplyTint(c, tint)).ToArray(), Pick, cell, compact: true));
+            panel.Children.Add(Row(ThemeBase.Select(c => ColorResolver.ApplyTint(c, tint)).ToArray(), Pick, swatchSize, compact: true));
         }
 
         panel.Children.Add(Caption("STANDARDFARBEN"));
-        panel.Children.Add(Row(Standard, Pick, cell));
+        panel.Children.Add(Row(Standard, Pick, swatchSize));
         panel.Children.Add(Caption("NEON"));
-        panel.Children.Add(Row(Neon, Pick, cell));
+        panel.Children.Add(Row(Neon, Pick, swatchSize));
 
         // eigener Hex-Wert
         DockPanel hexPanel = new() { Margin = new Thickness(0, 10, 0, 0) };
@@ -187,16 +187,16 @@ public static class ColorPalette
             return new SolidColorBrush(Color.FromRgb((byte)(v >> 16), (byte)(v >> 8), (byte)v));
         }
         // transparent bis 0,46, Strich 0,46–0,54, danach wieder transparent
-        LinearGradientBrush cell = new()
+        LinearGradientBrush brush = new()
         {
             StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
             EndPoint = new RelativePoint(1, 1, RelativeUnit.Relative),
         };
         // Offsets run along the top-left to bottom-right diagonal, so the stroke is a band from
         // bottom-left to top-right. It fades in to the red at 0.50 and out again by 0.54.
-        cell.GradientStops.Add(new GradientStop(Colors.Transparent, 0.46));
-        cell.GradientStops.Add(new GradientStop(Color.FromRgb(0xFF, 0x4D, 0x6D), 0.50));
-        cell.GradientStops.Add(new GradientStop(Colors.Transparent, 0.54));
-        return cell;
+        brush.GradientStops.Add(new GradientStop(Colors.Transparent, 0.46));
+        brush.GradientStops.Add(new GradientStop(Color.FromRgb(0xFF, 0x4D, 0x6D), 0.50));
+        brush.GradientStops.Add(new GradientStop(Colors.Transparent, 0.54));
+        return brush;
     }
 }

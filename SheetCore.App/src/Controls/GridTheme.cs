@@ -6,7 +6,7 @@ using Avalonia.Media.Immutable;
 
 namespace SheetCore.App.Controls;
 
-/// <summary>Farbschema des SheetGrid mit den drei Standards Neon, Dunkel und Hell.
+/// <summary>Farbschema der <see cref="SpreadsheetView"/> mit den drei Standards Neon, Dunkel und Hell.
 /// Pinsel werden je Farbe zwischengespeichert (<see cref="Brush(Color)"/>,
 /// <see cref="HeaderBrush"/>).</summary>
 public sealed class GridTheme

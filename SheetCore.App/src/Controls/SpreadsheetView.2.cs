@@ -141,7 +141,7 @@ public sealed partial class SpreadsheetView : Grid
         if (x < _frozenColsEnd && _frozenColSegs > 0) return _cols[_frozenColSegs - 1].Index;
         if (x < _frozenColsEnd) return _sheet.LeftColumn;
         var last = _cols[^1];
-        return Math.Min(16384, last.Index + (x >= last.End ? 1 : 0));
+        return Math.Min(A1.MaxCols, last.Index + (x >= last.End ? 1 : 0));
     }
 
     private int RowAt(double y)
@@ -155,7 +155,7 @@ public sealed partial class SpreadsheetView : Grid
         if (y < _frozenRowsEnd && _frozenRowSegs > 0) return _rows[_frozenRowSegs - 1].Index;
         if (y < _frozenRowsEnd) return _sheet.TopRow;
         var last = _rows[^1];
-        return Math.Min(1048576, last.Index + (y >= last.End ? 1 : 0));
+        return Math.Min(A1.MaxRows, last.Index + (y >= last.End ? 1 : 0));
     }
 
     private Rect? FillHandleRect()

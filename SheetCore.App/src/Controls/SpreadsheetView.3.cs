@@ -138,7 +138,7 @@ namespace SheetCore.App.Controls
             }
         }
 
-        private static (int Start, int Length) Sel(TextBox box)
+        private static (int Start, int Length) TextSelection(TextBox box)
         {
             // SelectionEnd is below SelectionStart after a backward selection. Both values are
             // clamped because they can point past the end of freshly replaced text.
@@ -158,7 +158,7 @@ namespace SheetCore.App.Controls
 
         private static void InsertAtCaret(TextBox box, string text)
         {
-            var (start, len) = Sel(box);
+            var (start, len) = TextSelection(box);
             // A non-empty selection is replaced by the inserted text.
             int caret = len > 0 ? start : Math.Clamp(box.CaretIndex, 0, (box.Text ?? "").Length);
             box.Text = (box.Text ?? "").Remove(caret, len).Insert(caret, text);
@@ -188,7 +188,7 @@ namespace SheetCore.App.Controls
             var box = ActiveBox;
             var t = box.Text ?? "";
             if (!t.StartsWith('=')) return false;
-            if (Sel(box).Length > 0) return false;
+            if (TextSelection(box).Length > 0) return false;
             if (LastRefIsAtCaret(box)) return true; // extending the reference we own
 
             int caret = Math.Clamp(box.CaretIndex, 0, t.Length);
@@ -219,7 +219,7 @@ namespace SheetCore.App.Controls
         {
             // Only the cursor is clamped to the sheet limits of 1,048,576 rows and 16,384 columns.
             // The anchor is used as it was set.
-            _pointCursor = new CellPos(Math.Clamp(row, 1, 1048576), Math.Clamp(col, 1, 16384));
+            _pointCursor = new CellPos(Math.Clamp(row, 1, A1.MaxRows), Math.Clamp(col, 1, A1.MaxCols));
             InsertRef(new CellRange(_pointAnchor, _pointCursor));
         }
 
@@ -233,8 +233,8 @@ namespace SheetCore.App.Controls
                 _pointCursor = _editCell;
             }
             _pointCursor = new CellPos(
-                Math.Clamp(_pointCursor.Row + dr, 1, 1048576),
-                Math.Clamp(_pointCursor.Col + dc, 1, 16384));
+                Math.Clamp(_pointCursor.Row + dr, 1, A1.MaxRows),
+                Math.Clamp(_pointCursor.Col + dc, 1, A1.MaxCols));
             // Without Shift the anchor follows the cursor, which yields a single cell. With Shift
             // the anchor stays put and the result is a range.
             if (!extend) _pointAnchor = _pointCursor;
@@ -417,7 +417,7 @@ namespace SheetCore.App.Controls
             {
                 // Non-mouse pointers are tracked by id in _touches. A mouse losing capture ends
                 // any drag in progress.
-                if (e.Pointer.Type != PointerType.Mouse) _touches.Remove((long)e.Pointer.Id);
+                if (e.Pointer.Type != PointerType.Mouse) _touches.Remove(e.Pointer.Id);
                 else if (_dragMode != DragMode.None) EndDrag(false);
             };
             _surface.PointerExited += (_, _) => SetCommentCell(null);
@@ -429,8 +429,8 @@ namespace SheetCore.App.Controls
         public void SelectCell(int row, int col, bool ensureVisible = true)
         {
             if (_sheet == null) return;
-            row = Math.Clamp(row, 1, 1048576);
-            col = Math.Clamp(col, 1, 16384);
+            row = Math.Clamp(row, 1, A1.MaxRows);
+            col = Math.Clamp(col, 1, A1.MaxCols);
             var merge = _sheet.GetMergeAt(row, col);
             // Inside a merge, the active cell snaps to its top-left and the selection covers the
             // whole merge.
@@ -474,7 +474,7 @@ namespace SheetCore.App.Controls
             if (_sheet == null) return;
             _selectionKind = SelectionKind.All;
             _anchor = new CellPos(1, 1);
-            _extendEnd = new CellPos(1048576, 16384);
+            _extendEnd = new CellPos(A1.MaxRows, A1.MaxCols);
             _sheet.Selection = CellRange.All;
             AfterSelectionChanged();
         }
@@ -484,10 +484,10 @@ namespace SheetCore.App.Controls
         public void SelectAllSmart()
         {
             if (_sheet == null || _document == null) return;
-            var anchor = _sheet.ActiveCell;
-            if (_sheet.HasContent(anchor.Row, anchor.Col) || HasAdjacentContent(anchor))
+            var active = _sheet.ActiveCell;
+            if (_sheet.HasContent(active.Row, active.Col) || HasAdjacentContent(active))
             {
-                var region = _document.CurrentRegion(_sheet, anchor);
+                var region = _document.CurrentRegion(_sheet, active);
                 // A second press, when the region is already selected, falls through to the whole
                 // sheet. A single-cell region does too.
                 if (region != _sheet.Selection && !region.IsSingleCell)
@@ -545,8 +545,8 @@ namespace SheetCore.App.Controls
         private void ExtendTo(int row, int col)
         {
             var sheet = _sheet!;
-            row = Math.Clamp(row, 1, 1048576);
-            col = Math.Clamp(col, 1, 16384);
+            row = Math.Clamp(row, 1, A1.MaxRows);
+            col = Math.Clamp(col, 1, A1.MaxCols);
             switch (_selectionKind)
             {
                 case SelectionKind.Columns:
@@ -643,9 +643,9 @@ namespace SheetCore.App.Controls
                 // Every step skips a whole run of hidden rows. For example, with rows 3–4 hidden,
                 // going down 1 from row 2 gives 5. If only hidden rows remain up to the edge, the
                 // last visible row reached is kept.
-                while (rr >= 1 && rr <= 1048576 && _sheet.Layout.IsRowHidden(rr))
+                while (rr >= 1 && rr <= A1.MaxRows && _sheet.Layout.IsRowHidden(rr))
                     rr += dir;
-                if (rr < 1 || rr > 1048576) break;
+                if (rr < 1 || rr > A1.MaxRows) break;
                 result = rr;
             }
             return result;
@@ -662,9 +662,9 @@ namespace SheetCore.App.Controls
                 int cc = result + dir;
                 // The same rule applies as for rows: hidden runs are skipped, and the position
                 // stops at the last visible column before the edge.
-                while (cc >= 1 && cc <= 16384 && _sheet.Layout.IsColumnHidden(cc))
+                while (cc >= 1 && cc <= A1.MaxCols && _sheet.Layout.IsColumnHidden(cc))
                     cc += dir;
-                if (cc < 1 || cc > 16384) break;
+                if (cc < 1 || cc > A1.MaxCols) break;
                 result = cc;
             }
             return result;
@@ -674,7 +674,7 @@ namespace SheetCore.App.Controls
         private CellPos JumpEdge(CellPos from, int dr, int dc)
         {
             var sheet = _sheet!;
-            bool InBounds(int rr, int cc) => rr >= 1 && rr <= 1048576 && cc >= 1 && cc <= 16384;
+            bool InBounds(int rr, int cc) => rr >= 1 && rr <= A1.MaxRows && cc >= 1 && cc <= A1.MaxCols;
 
             var bounds = sheet.UsedBounds;
             int r = from.Row, c = from.Col;
@@ -697,15 +697,15 @@ namespace SheetCore.App.Controls
 
             // empty sheet: go straight to the sheet edge
             if (bounds == null)
-                return new CellPos(dr > 0 ? 1048576 : dr < 0 ? 1 : r, dc > 0 ? 16384 : dc < 0 ? 1 : c);
+                return new CellPos(dr > 0 ? A1.MaxRows : dr < 0 ? 1 : r, dc > 0 ? A1.MaxCols : dc < 0 ? 1 : c);
 
             // current cell empty (or next empty): move toward the next content or the used-range edge
             while (true)
             {
                 // Moving down or right past the used range means no more content lies ahead, so
                 // the jump goes to the sheet edge.
-                if (dr > 0 && nr > bounds.Value.Row2) return new CellPos(1048576, c);
-                if (dc > 0 && nc > bounds.Value.Col2) return new CellPos(r, 16384);
+                if (dr > 0 && nr > bounds.Value.Row2) return new CellPos(A1.MaxRows, c);
+                if (dc > 0 && nc > bounds.Value.Col2) return new CellPos(r, A1.MaxCols);
                 // When moving up or left from beyond the used range, the scan jumps straight to
                 // its last row or column instead of stepping through empty cells.
                 if (dr < 0 && nr > bounds.Value.Row2) nr = bounds.Value.Row2;

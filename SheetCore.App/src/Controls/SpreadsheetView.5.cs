@@ -283,7 +283,6 @@ public sealed partial class SpreadsheetView : Grid
         // Columns beyond the used range hold no content. If c1 lies past the used range, nothing
         // is fitted.
         c2 = Math.Min(c2, used.Value.Col2);
-        const double maxWidth = 1790;
         var widths = new List<(int, double)>();
         // At most 2000 columns are measured per call.
         for (int c = c1; c <= c2 && c - c1 < 2000; c++)
@@ -304,7 +303,7 @@ public sealed partial class SpreadsheetView : Grid
                 if (need > w) w = need;
             }
             // A column with nothing measurable keeps its width.
-            if (w > 0) widths.Add((c, Math.Min(Math.Ceiling(w), maxWidth)));
+            if (w > 0) widths.Add((c, Math.Min(Math.Ceiling(w), SheetLayout.MaxColumnWidthPx)));
         }
         if (widths.Count > 0)
             _document.SetColumnWidths(_sheet, widths, "Spaltenbreite anpassen");
@@ -345,7 +344,7 @@ public sealed partial class SpreadsheetView : Grid
                 }
             // A row without measured content gets the default height, never zero.
             if (h <= 0) h = _sheet.Layout.DefaultRowHeight;
-            heights.Add((r, Math.Min(Math.Ceiling(h), 546)));
+            heights.Add((r, Math.Min(Math.Ceiling(h), SheetLayout.MaxRowHeightPx)));
         }
         if (heights.Count > 0)
             _document.SetRowHeights(_sheet, heights, "Zeilenhöhe anpassen");
@@ -357,11 +356,11 @@ public sealed partial class SpreadsheetView : Grid
         // An empty name and Calibri map to the bundled face alone. The "Calibri " prefix also
         // catches named variants. Other names keep their own family and fall back to the bundled
         // face.
-        if (string.IsNullOrWhiteSpace(name)) return "fonts:SheetCore#Carlito";
+        if (string.IsNullOrWhiteSpace(name)) return FontFallback;
         if (name.Equals("Calibri", StringComparison.OrdinalIgnoreCase) ||
             name.StartsWith("Calibri ", StringComparison.OrdinalIgnoreCase))
-            return "fonts:SheetCore#Carlito";
-        return name + ", fonts:SheetCore#Carlito";
+            return FontFallback;
+        return name + ", " + FontFallback;
     }
 
     private void ClearTextCache()
@@ -385,8 +384,8 @@ public sealed partial class SpreadsheetView : Grid
         // The text cache is bounded by clearing it wholesale once it passes 25,000 entries.
         if (_textCache.Count > 25000) _textCache.Clear();
 
-        int frozenC = _frozenColSegs;
-        int frozenR = _frozenRowSegs;
+        int frozenColSegs = _frozenColSegs;
+        int frozenRowSegs = _frozenRowSegs;
         int colCount = _cols.Count;
         int rowCount = _rows.Count;
         double width = size.Width;
@@ -395,19 +394,19 @@ public sealed partial class SpreadsheetView : Grid
         try
         {
             // Scrollable quadrant (everything right/below the frozen panes).
-            DrawRegion(dc, frozenC, colCount, frozenR, rowCount, frozenC: false, frozenR: false,
+            DrawRegion(dc, frozenColSegs, colCount, frozenRowSegs, rowCount, frozenC: false, frozenR: false,
                 new Rect(_frozenColsEnd, _frozenRowsEnd,
                     Math.Max(0, width - _frozenColsEnd), Math.Max(0, height - _frozenRowsEnd)));
-            if (frozenC > 0)
-                DrawRegion(dc, 0, frozenC, frozenR, rowCount, frozenC: true, frozenR: false,
+            if (frozenColSegs > 0)
+                DrawRegion(dc, 0, frozenColSegs, frozenRowSegs, rowCount, frozenC: true, frozenR: false,
                     new Rect(_rowHeaderW, _frozenRowsEnd,
                         Math.Max(0, _frozenColsEnd - _rowHeaderW), Math.Max(0, height - _frozenRowsEnd)));
-            if (frozenR > 0)
-                DrawRegion(dc, frozenC, colCount, 0, frozenR, frozenC: false, frozenR: true,
+            if (frozenRowSegs > 0)
+                DrawRegion(dc, frozenColSegs, colCount, 0, frozenRowSegs, frozenC: false, frozenR: true,
                     new Rect(_frozenColsEnd, _colHeaderH,
                         Math.Max(0, width - _frozenColsEnd), Math.Max(0, _frozenRowsEnd - _colHeaderH)));
-            if (frozenC > 0 && frozenR > 0)
-                DrawRegion(dc, 0, frozenC, 0, frozenR, frozenC: true, frozenR: true,
+            if (frozenColSegs > 0 && frozenRowSegs > 0)
+                DrawRegion(dc, 0, frozenColSegs, 0, frozenRowSegs, frozenC: true, frozenR: true,
                     new Rect(_rowHeaderW, _colHeaderH,
                         Math.Max(0, _frozenColsEnd - _rowHeaderW), Math.Max(0, _frozenRowsEnd - _colHeaderH)));
         }
@@ -522,7 +521,7 @@ public sealed partial class SpreadsheetView : Grid
                     var v = sheet.GetVisual(seg.Index, cseg.Index);
                     if (!v.HasBorders && !v.HasComment) continue;
                     var cell = new Rect(cseg.Start, seg.Start, cseg.Size, seg.Size);
-                    var m = merges is null ? (CellRange?)null : FindMerge(merges, seg.Index, cseg.Index);
+                    var m = merges is null ? null : FindMerge(merges, seg.Index, cseg.Index);
                     if (v.HasBorders)
                     {
                         // Borders are drawn per cell, but inside a merge only the edges on the

@@ -267,31 +267,31 @@ public sealed partial class SpreadsheetView : Grid
     /// </summary>
     private Rect? RegionRangeRect(CellRange range, int ci0, int ci1, int ri0, int ri1, Rect clip)
     {
-        int ra = _cols[ci0].Index, rb = _cols[ci1 - 1].Index, rc = _rows[ri0].Index, rd = _rows[ri1 - 1].Index;
-        if (range.Col2 < ra || range.Col1 > rb || range.Row2 < rc || range.Row1 > rd) return null; // not visible
+        int firstCol = _cols[ci0].Index, lastCol = _cols[ci1 - 1].Index, firstRow = _rows[ri0].Index, lastRow = _rows[ri1 - 1].Index;
+        if (range.Col2 < firstCol || range.Col1 > lastCol || range.Row2 < firstRow || range.Row1 > lastRow) return null; // not visible
         // Edges that continue off-screen sit 8px past the clip, so outlines are cut off there
         // instead of closing at the pane edge.
         double x1 = clip.Left - 8, x2 = clip.Right + 8, y1 = clip.Top - 8, y2 = clip.Bottom + 8;
-        if (range.Col1 >= ra)
+        if (range.Col1 >= firstCol)
         {
             x1 = double.NaN;
             // A hidden first column makes the box start at the next visible column.
             for (int ci = ci0; ci < ci1; ci++) if (_cols[ci].Index >= range.Col1) { x1 = _cols[ci].Start; break; }
             if (double.IsNaN(x1)) return null;
         }
-        if (range.Col2 <= rb)
+        if (range.Col2 <= lastCol)
         {
             x2 = double.NaN;
             for (int ci = ci1 - 1; ci >= ci0; ci--) if (_cols[ci].Index <= range.Col2) { x2 = _cols[ci].End; break; }
             if (double.IsNaN(x2)) return null;
         }
-        if (range.Row1 >= rc)
+        if (range.Row1 >= firstRow)
         {
             y1 = double.NaN;
             for (int ri = ri0; ri < ri1; ri++) if (_rows[ri].Index >= range.Row1) { y1 = _rows[ri].Start; break; }
             if (double.IsNaN(y1)) return null;
         }
-        if (range.Row2 <= rd)
+        if (range.Row2 <= lastRow)
         {
             y2 = double.NaN;
             for (int ri = ri1 - 1; ri >= ri0; ri--) if (_rows[ri].Index <= range.Row2) { y2 = _rows[ri].End; break; }
@@ -323,16 +323,16 @@ public sealed partial class SpreadsheetView : Grid
         var r = rect.Value;
         // The selection fill covers the whole range but leaves out the active cell
         // (or the merged block holding it).
-        var anchor = sheet.GetMergeAt(sheet.ActiveCell.Row, sheet.ActiveCell.Col) is { } gm
+        var activeBlock = sheet.GetMergeAt(sheet.ActiveCell.Row, sheet.ActiveCell.Col) is { } gm
             ? gm : CellRange.Single(sheet.ActiveCell);
         // When the selection is only the active cell or its merged block, no fill is drawn.
-        if (range != anchor)
+        if (range != activeBlock)
         {
             // EvenOdd punches the active cell out of the band. The hole is one pixel smaller to
             // match the cell interior.
             var band = new GeometryGroup { FillRule = FillRule.EvenOdd };
             band.Children.Add(new RectangleGeometry(r));
-            if (RegionRangeRect(anchor, ci0, ci1, ri0, ri1, clip) is { } ar)
+            if (RegionRangeRect(activeBlock, ci0, ci1, ri0, ri1, clip) is { } ar)
                 band.Children.Add(new RectangleGeometry(new Rect(ar.X, ar.Y, Math.Max(0, ar.Width - 1), Math.Max(0, ar.Height - 1))));
             dc.DrawGeometry(_theme.Brush(_theme.SelectionFill), null, band);
         }
@@ -384,14 +384,14 @@ public sealed partial class SpreadsheetView : Grid
         var rect = RangeRectApprox(range);
         if (rect is null) return;
         var b = rect.Value;
-        var col = _theme.CopyMarquee;
+        var color = _theme.CopyMarquee;
         // The clip keeps the marquee off the row and column headers.
         using (dc.PushClip(new Rect(_rowHeaderW, _colHeaderH, Math.Max(0, size.Width - _rowHeaderW), Math.Max(0, size.Height - _colHeaderH))))
         {
             var rr = new Rect(b.X - 1, b.Y - 1, Math.Max(0, b.Width + 1), Math.Max(0, b.Height + 1));
-            dc.DrawRectangle(null, new ImmutablePen(_theme.Brush(Color.FromArgb(69, col.R, col.G, col.B)), 5.0), rr);   // soft copy-marquee glow
+            dc.DrawRectangle(null, new ImmutablePen(_theme.Brush(Color.FromArgb(69, color.R, color.G, color.B)), 5.0), rr);   // soft copy-marquee glow
             // Advancing _marqueeOffset shifts the dash phase, which makes the dashes march.
-            var pen = new ImmutablePen(_theme.Brush(col), 2.0, new ImmutableDashStyle([3.0, 2.0], -_marqueeOffset / 2));
+            var pen = new ImmutablePen(_theme.Brush(color), 2.0, new ImmutableDashStyle([3.0, 2.0], -_marqueeOffset / 2));
             dc.DrawRectangle(null, pen, rr);
         }
     }
@@ -402,13 +402,13 @@ public sealed partial class SpreadsheetView : Grid
     private void DrawReferenceHighlights(DrawingContext dc, int ci0, int ci1, int ri0, int ri1, Rect clip)
     {
         if (!_isEditing || _refHighlights.Count == 0) return;
-        foreach (var (range, col) in _refHighlights)
+        foreach (var (range, color) in _refHighlights)
         {
             var rect = RegionRangeRect(range, ci0, ci1, ri0, ri1, clip);
             if (rect is null) continue;
             var r = rect.Value;
-            dc.FillRectangle(_theme.Brush(Color.FromArgb(34, col.R, col.G, col.B)), r);   // light fill
-            var pen = new ImmutablePen(_theme.Brush(col), 2.0, new ImmutableDashStyle([2.5, 1.5], 0));
+            dc.FillRectangle(_theme.Brush(Color.FromArgb(34, color.R, color.G, color.B)), r);   // light fill
+            var pen = new ImmutablePen(_theme.Brush(color), 2.0, new ImmutableDashStyle([2.5, 1.5], 0));
             dc.DrawRectangle(null, pen, new Rect(r.X - 1, r.Y - 1, r.Width + 1, r.Height + 1));
         }
     }
@@ -421,7 +421,7 @@ public sealed partial class SpreadsheetView : Grid
         if (!text.StartsWith('=') || _sheet is null) return;
         // Blank string literals first (same length) so a "B2" inside quotes isn't matched.
         string scrub = Regex.Replace(text, "\"[^\"]*\"", m => new string(' ', m.Length));
-        int ci = 0;
+        int colorIndex = 0;
         foreach (Match m in RefRegex().Matches(scrub))
         {
             if (m.Groups["sheet"].Success)
@@ -433,9 +433,9 @@ public sealed partial class SpreadsheetView : Grid
             }
             CellRange range = default;
             if (!A1.TryParseRange(m.Groups["ref"].Value, out range)) continue;
-            // Colours cycle through the palette. ci only advances on references that parse, so
+            // Colours cycle through the palette. colorIndex only advances on references that parse, so
             // skipped matches don't use up a colour.
-            _refHighlights.Add((range, RefColors[ci++ % RefColors.Length]));
+            _refHighlights.Add((range, RefColors[colorIndex++ % RefColors.Length]));
             // The check runs after the add, so at most 41 boxes are kept.
             if (_refHighlights.Count > 40) return;   // don't let a pathological formula flood the overlay
         }

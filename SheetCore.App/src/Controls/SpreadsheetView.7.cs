@@ -103,8 +103,7 @@ public sealed partial class SpreadsheetView : Grid
     private void DrawHeaders(DrawingContext dc, Size size)
     {
         GridTheme theme = _theme;
-        SheetModel sheet = _sheet;
-        CellRange selection = sheet.Selection;
+        CellRange selection = _sheet.Selection;
         IBrush headerBrush = theme.HeaderBrush;
         IImmutableSolidColorBrush separator = theme.Brush(theme.HeaderBorder);
         IImmutableSolidColorBrush accent = theme.Brush(theme.Accent);

@@ -97,7 +97,7 @@ public sealed partial class SpreadsheetView : Grid
     // Caches
     private readonly Dictionary<CellVisual, CachedText> _textCache = new(ReferenceEqualityComparer.Instance);
     private readonly Dictionary<string, FormattedText> _headerTextCache = [];
-    private readonly Dictionary<(string Family, bool Bold, bool Italic), Typeface> _typefaces = [];
+    private readonly Dictionary<(string FontName, bool Bold, bool Italic), Typeface> _typefaces = [];
     private IPen? _selPen, _selGlow1, _selGlow2;
     private GridTheme? _selPenTheme;
     private readonly Dictionary<(uint Color, BorderLine Style), IPen> _borderPens = [];
@@ -107,7 +107,7 @@ public sealed partial class SpreadsheetView : Grid
     // ---------- Referenzhervorhebung (Formel-Eingabe) ----------
     private readonly List<(CellRange Range, Color Color)> _refHighlights = [];
 
-    private readonly Dictionary<(string Text, double MaxWidth, bool WordWrap, bool AlignRight), double> _hashWidths = [];
+    private readonly Dictionary<(string FontName, double ScaledSizePt, bool Bold, bool Italic), double> _hashWidths = [];
 
     public SpreadsheetView()
     {
@@ -323,7 +323,7 @@ public sealed partial class SpreadsheetView : Grid
         double vw = Math.Max(ViewWidth, 50), vh = Math.Max(ViewHeight, 50);
 
         double x = _rowHeaderW;
-        for (int c = 1; c <= _sheet.FrozenColumns && c <= 16384; c++)
+        for (int c = 1; c <= _sheet.FrozenColumns && c <= A1.MaxCols; c++)
         {
             double w = Math.Round(layout.GetColumnWidth(c) * z);
             // Zero-width (hidden) columns get no segment, so a column index can be absent from
@@ -340,7 +340,7 @@ public sealed partial class SpreadsheetView : Grid
         // under the frozen area.
         x -= _offX;
         // Stops once x reaches the view width. The last segment may extend past the edge.
-        for (int c = _sheet.LeftColumn; c <= 16384 && x < vw; c++)
+        for (int c = _sheet.LeftColumn; c <= A1.MaxCols && x < vw; c++)
         {
             double w = Math.Round(layout.GetColumnWidth(c) * z);
             if (w > 0) _cols.Add(new Seg(c, x, w));
@@ -348,7 +348,7 @@ public sealed partial class SpreadsheetView : Grid
         }
 
         double y = _colHeaderH;
-        for (int r = 1; r <= _sheet.FrozenRows && r <= 1048576; r++)
+        for (int r = 1; r <= _sheet.FrozenRows && r <= A1.MaxRows; r++)
         {
             double h = Math.Round(layout.GetRowHeight(r) * z);
             if (h > 0) _rows.Add(new Seg(r, y, h));
@@ -358,7 +358,7 @@ public sealed partial class SpreadsheetView : Grid
         _frozenRowsEnd = y;
         if (_sheet.TopRow <= _sheet.FrozenRows) { _sheet.TopRow = _sheet.FrozenRows + 1; _offY = 0; }
         y -= _offY;
-        for (int r = _sheet.TopRow; r <= 1048576 && y < vh; r++)
+        for (int r = _sheet.TopRow; r <= A1.MaxRows && y < vh; r++)
         {
             double h = Math.Round(layout.GetRowHeight(r) * z);
             if (h > 0) _rows.Add(new Seg(r, y, h));
@@ -397,7 +397,7 @@ public sealed partial class SpreadsheetView : Grid
             // The range reaches one page past the used area or the active cell. With Row2 50,
             // vRows 20 and TopRow 1, topEnd is 70 and Maximum is 51.
             int maxRow = Math.Max(used?.Row2 ?? 1, _sheet.ActiveCell.Row);
-            int topEnd = Math.Min(1048576, Math.Max(maxRow + vRows, _sheet.TopRow + vRows));
+            int topEnd = Math.Min(A1.MaxRows, Math.Max(maxRow + vRows, _sheet.TopRow + vRows));
             _vBar.Minimum = _sheet.FrozenRows + 1;
             _vBar.Maximum = Math.Max(_vBar.Minimum, topEnd - vRows + 1);
             _vBar.ViewportSize = vRows;
@@ -406,7 +406,7 @@ public sealed partial class SpreadsheetView : Grid
 
             int hCols = VisibleScrollCols();
             int maxCol = Math.Max(used?.Col2 ?? 1, _sheet.ActiveCell.Col);
-            int leftEnd = Math.Min(16384, Math.Max(maxCol + hCols, _sheet.LeftColumn + hCols));
+            int leftEnd = Math.Min(A1.MaxCols, Math.Max(maxCol + hCols, _sheet.LeftColumn + hCols));
             _hBar.Minimum = _sheet.FrozenColumns + 1;
             _hBar.Maximum = Math.Max(_hBar.Minimum, leftEnd - hCols + 1);
             _hBar.ViewportSize = hCols;
@@ -424,12 +424,12 @@ public sealed partial class SpreadsheetView : Grid
         if (vertical)
         {
             if (v == _sheet.TopRow) return;
-            _sheet.TopRow = Math.Clamp(v, _sheet.FrozenRows + 1, 1048576); _offY = 0;
+            _sheet.TopRow = Math.Clamp(v, _sheet.FrozenRows + 1, A1.MaxRows); _offY = 0;
         }
         else
         {
             if (v == _sheet.LeftColumn) return;
-            _sheet.LeftColumn = Math.Clamp(v, _sheet.FrozenColumns + 1, 16384); _offX = 0;
+            _sheet.LeftColumn = Math.Clamp(v, _sheet.FrozenColumns + 1, A1.MaxCols); _offX = 0;
         }
         UpdateLayoutCache();
         _surface.InvalidateVisual();
@@ -451,8 +451,8 @@ public sealed partial class SpreadsheetView : Grid
             for (int i = 0; i < Math.Abs(rows); i++)
             {
                 int n = r + step;
-                while (n > _sheet.FrozenRows && n <= 1048576 && _sheet.Layout.IsRowHidden(n)) n += step;
-                if (n <= _sheet.FrozenRows || n > 1048576) break;
+                while (n > _sheet.FrozenRows && n <= A1.MaxRows && _sheet.Layout.IsRowHidden(n)) n += step;
+                if (n <= _sheet.FrozenRows || n > A1.MaxRows) break;
                 r = n;
             }
             _sheet.TopRow = r; _offY = 0;
@@ -463,8 +463,8 @@ public sealed partial class SpreadsheetView : Grid
             for (int i = 0; i < Math.Abs(cols); i++)
             {
                 int n = c + step;
-                while (n > _sheet.FrozenColumns && n <= 16384 && _sheet.Layout.IsColumnHidden(n)) n += step;
-                if (n <= _sheet.FrozenColumns || n > 16384) break;
+                while (n > _sheet.FrozenColumns && n <= A1.MaxCols && _sheet.Layout.IsColumnHidden(n)) n += step;
+                if (n <= _sheet.FrozenColumns || n > A1.MaxCols) break;
                 c = n;
             }
             _sheet.LeftColumn = c; _offX = 0;
@@ -493,7 +493,7 @@ public sealed partial class SpreadsheetView : Grid
                 if (_offY < h2) break;
                 // At the last row the offset is held to at most one pixel less than the row
                 // height, so that row stays partly in view.
-                if (s.TopRow >= 1048576) { _offY = Math.Min(_offY, Math.Max(0, h2 - 1)); break; }
+                if (s.TopRow >= A1.MaxRows) { _offY = Math.Min(_offY, Math.Max(0, h2 - 1)); break; }
                 _offY -= h2; s.TopRow++;
             }
             // Rückwärts
@@ -519,7 +519,7 @@ public sealed partial class SpreadsheetView : Grid
             {
                 double w2 = Math.Round(layout.GetColumnWidth(s.LeftColumn) * z);
                 if (_offX < w2) break;
-                if (s.LeftColumn >= 16384) { _offX = Math.Min(_offX, Math.Max(0, w2 - 1)); break; }
+                if (s.LeftColumn >= A1.MaxCols) { _offX = Math.Min(_offX, Math.Max(0, w2 - 1)); break; }
                 _offX -= w2; s.LeftColumn++;
             }
             for (int guard = 0; _offX < 0 && guard < 200000; guard++)
@@ -646,23 +646,23 @@ public sealed partial class SpreadsheetView : Grid
     {
         // Frozen columns are found by segment, or else summed from column 1 after the row header,
         // which also covers hidden frozen columns.
-        if (frozen) { for (int i = 0; i < _frozenColSegs; i++) if (_cols[i].Index == col) return _cols[i].Start; var x = _rowHeaderW; for (int c = 1; c < col && c <= 16384; c++) x += ColWidthPx(c); return x; }
+        if (frozen) { for (int i = 0; i < _frozenColSegs; i++) if (_cols[i].Index == col) return _cols[i].Start; var x = _rowHeaderW; for (int c = 1; c < col && c <= A1.MaxCols; c++) x += ColWidthPx(c); return x; }
         for (int i = _frozenColSegs; i < _cols.Count; i++) if (_cols[i].Index == col) return _cols[i].Start;
         // Columns outside the render list are extrapolated from the frozen end. Columns left of
         // LeftColumn get positions under or before the frozen area.
-        var lefts = _sheet!.LeftColumn; var xp = _frozenColsEnd - _offX;
-        if (col >= lefts) { for (int c = lefts; c < col && c <= 16384; c++) xp += ColWidthPx(c); }
-        else for (int c = col; c < lefts; c++) xp -= ColWidthPx(c);
+        var leftCol = _sheet!.LeftColumn; var xp = _frozenColsEnd - _offX;
+        if (col >= leftCol) { for (int c = leftCol; c < col && c <= A1.MaxCols; c++) xp += ColWidthPx(c); }
+        else for (int c = col; c < leftCol; c++) xp -= ColWidthPx(c);
         return xp;
     }
     private double RowY(int row, bool frozen)
     {
         // Frozen rows are always summed from row 1. No segment lookup is done here.
-        if (frozen) { var y = _colHeaderH; for (int r = 1; r < row && r <= 1048576; r++) y += RowHeightPx(r); return y; }
+        if (frozen) { var y = _colHeaderH; for (int r = 1; r < row && r <= A1.MaxRows; r++) y += RowHeightPx(r); return y; }
         for (int i = _frozenRowSegs; i < _rows.Count; i++) if (_rows[i].Index == row) return _rows[i].Start;
-        var ts = _sheet!.TopRow; var yp = _frozenRowsEnd - _offY;
-        if (row >= ts) { for (int r = ts; r < row && r <= 1048576; r++) yp += RowHeightPx(r); }
-        else for (int r = row; r < ts; r++) yp -= RowHeightPx(r);
+        var topRow = _sheet!.TopRow; var yp = _frozenRowsEnd - _offY;
+        if (row >= topRow) { for (int r = topRow; r < row && r <= A1.MaxRows; r++) yp += RowHeightPx(r); }
+        else for (int r = row; r < topRow; r++) yp -= RowHeightPx(r);
         return yp;
     }
 }
