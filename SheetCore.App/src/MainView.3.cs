@@ -440,7 +440,7 @@ public sealed partial class MainView : UserControl
         Command(MaterialIconKind.ContentSaveEditOutline, "Speichern unter …", "Als .xlsx an einem neuen Ort", () => _ = SaveDocumentAsync(saveAs: true));
         Command(MaterialIconKind.FileImportOutline, "CSV öffnen …", "Trennzeichen und Kodierung werden erkannt", () => _ = OpenAsync(csvOnly: true));
         Command(MaterialIconKind.FileExportOutline, "Blatt als CSV …", GridView.Sheet?.Name, () => _ = ExportCsvAsync());
-        commands.Children.Add(Spacer());
+        commands.Children.Add(HSep());
         Command(MaterialIconKind.Update, "Nach Updates suchen", "Aktuelle Version: " + UpdateService.DisplayVersion, () => _ = CheckUpdatesAsync(manual: true));
         if (!_mobile)
             Command(MaterialIconKind.KeyboardOutline, "Tastenkürzel", null, () => _ = ShowShortcutsAsync());
@@ -528,7 +528,7 @@ public sealed partial class MainView : UserControl
         return card;
     }
 
-    private static Control Spacer()
+    private static Control HSep()
     {
         var line = new Border { Height = 1, Margin = new Thickness(10, 6) };
         line.Bind(Border.BackgroundProperty, line.GetResourceObservable("Line"));

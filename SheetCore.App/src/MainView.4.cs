@@ -34,7 +34,7 @@ public sealed partial class MainView : UserControl
         var title = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         var brand = new TextBlock { FontSize = 26, LetterSpacing = 2 };
         brand.Inlines!.Add(new Avalonia.Controls.Documents.Run("PELDEVIO") { FontWeight = FontWeight.SemiBold, Foreground = Peldevio.Ui.Palette.Brush("Accent") });
-        brand.Inlines!.Add(new Avalonia.Controls.Documents.Run("SHEET") { FontWeight = FontWeight.Light });
+        brand.Inlines.Add(new Avalonia.Controls.Documents.Run("SHEET") { FontWeight = FontWeight.Light });
         title.Children.Add(brand);
         title.Children.Add(new TextBlock { Text = "Version " + UpdateService.DisplayVersion + " · " + Platform.Current.Name, Classes = { "dim" } });
         header.Children.Add(title);

@@ -9,7 +9,6 @@ using Avalonia.Media;
 using Peldevio.Ui;
 using Material.Icons;
 using Material.Icons.Avalonia;
-using Ui = Peldevio.Ui.UiKit;
 
 namespace SheetCore.App;
 
@@ -18,7 +17,7 @@ public sealed partial class MainView : UserControl
     private Control BuildStartTab()
     {
         // Zwischenablage
-        var paste = new Button { Content = Ui.IconLabel(MaterialIconKind.ContentPaste, _compact ? null : "Einfügen"), Classes = { "tool" } };
+        var paste = new Button { Content = UiKit.IconLabel(MaterialIconKind.ContentPaste, _compact ? null : "Einfügen"), Classes = { "tool" } };
         // The plain button always pastes everything, which is the same as the first entry of the
         // menu beside it.
         ToolTip.SetTip(paste, "Einfügen (Strg+V)");
@@ -32,12 +31,12 @@ public sealed partial class MainView : UserControl
             ("Nur Formate", () => PasteAsync(Core.PasteMode.Formats)),
             ("Transponieren", () => PasteAsync(Core.PasteMode.Transpose)));
 
-        FormatPainterButton = Ui.Toggle(MaterialIconKind.FormatPaint, "Format übertragen (zweimal tippen: mehrfach)", OnFormatPainter);
+        FormatPainterButton = UiKit.Toggle(MaterialIconKind.FormatPaint, "Format übertragen (zweimal tippen: mehrfach)", OnFormatPainter);
         var clipboard = Strip(
             paste,
             pasteMenu,
-            Ui.Tool(MaterialIconKind.ContentCut, "Ausschneiden (Strg+X)", () => CopyOrCutAsync(cut: true)),
-            Ui.Tool(MaterialIconKind.ContentCopy, "Kopieren (Strg+C)", () => CopyOrCutAsync(cut: false)),
+            UiKit.Tool(MaterialIconKind.ContentCut, "Ausschneiden (Strg+X)", () => CopyOrCutAsync(cut: true)),
+            UiKit.Tool(MaterialIconKind.ContentCopy, "Kopieren (Strg+C)", () => CopyOrCutAsync(cut: false)),
             FormatPainterButton);
 
         // Schrift (im kompakten Modus dialogbasiert – der Ribbon bleibt schlank)
@@ -84,7 +83,7 @@ public sealed partial class MainView : UserControl
                     if (!_mobile) Avalonia.Threading.Dispatcher.UIThread.Post(() => GridView.Focus());
                 }
             });
-            FontSizeBox = new ComboBox { Width = 76, ItemsSource = FontSizes.Select(s => s.ToString(System.Globalization.CultureInfo.CurrentCulture)).ToList(), VerticalAlignment = VerticalAlignment.Center };
+            FontSizeBox = new ComboBox { Width = 76, ItemsSource = FontSteps.Select(s => s.ToString(System.Globalization.CultureInfo.CurrentCulture)).ToList(), VerticalAlignment = VerticalAlignment.Center };
             ToolTip.SetTip(FontSizeBox, "Schriftgrad");
             FontSizeBox.SelectionChanged += (_, _) =>
             {
@@ -102,21 +101,21 @@ public sealed partial class MainView : UserControl
         }
         else
         {
-            // In compact mode both fields hold null despite their non-nullable type, so any code
-            // that reads FontFamilyBox or FontSizeBox must check _compact first.
-            FontFamilyBox = null!;
-            FontSizeBox = null!;
+            // In compact mode both fields hold null, so any code that reads FontFamilyBox or
+            // FontSizeBox must check _compact first.
+            FontFamilyBox = null;
+            FontSizeBox = null;
             // Compact mode replaces the name and size boxes with a button that opens the format
             // dialog.
-            font.Children.Add(Ui.Tool(MaterialIconKind.FormatFont, "Schrift …", () => FormatCellsAsync(2)));
+            font.Children.Add(UiKit.Tool(MaterialIconKind.FormatFont, "Schrift …", () => FormatCellsAsync(2)));
         }
-        font.Children.Add(Ui.Tool(MaterialIconKind.FormatFontSizeIncrease, "Schrift vergrößern", OnGrowFont));
-        font.Children.Add(Ui.Tool(MaterialIconKind.FormatFontSizeDecrease, "Schrift verkleinern", OnShrinkFont));
+        font.Children.Add(UiKit.Tool(MaterialIconKind.FormatFontSizeIncrease, "Schrift vergrößern", OnGrowFont));
+        font.Children.Add(UiKit.Tool(MaterialIconKind.FormatFontSizeDecrease, "Schrift verkleinern", OnShrinkFont));
 
-        BoldButton = Ui.Toggle(MaterialIconKind.FormatBold, "Fett (Strg+B)", OnBold);
-        ItalicButton = Ui.Toggle(MaterialIconKind.FormatItalic, "Kursiv (Strg+I)", OnItalic);
-        UnderlineButton = Ui.Toggle(MaterialIconKind.FormatUnderline, "Unterstrichen (Strg+U)", OnUnderline);
-        StrikeButton = Ui.Toggle(MaterialIconKind.FormatStrikethrough, "Durchgestrichen (Strg+5)", OnStrike);
+        BoldButton = UiKit.Toggle(MaterialIconKind.FormatBold, "Fett (Strg+B)", OnBold);
+        ItalicButton = UiKit.Toggle(MaterialIconKind.FormatItalic, "Kursiv (Strg+I)", OnItalic);
+        UnderlineButton = UiKit.Toggle(MaterialIconKind.FormatUnderline, "Unterstrichen (Strg+U)", OnUnderline);
+        StrikeButton = UiKit.Toggle(MaterialIconKind.FormatStrikethrough, "Durchgestrichen (Strg+5)", OnStrike);
         // The main part reapplies the last used colour and the arrow opens the picker. The out
         // parameter hands back the bar that shows that colour.
         var fontColor = ColorSplit(MaterialIconKind.FormatColorText, "Schriftfarbe", () => ApplyFontColor(_lastFontColor), PickFontColor, out FontColorBar);
@@ -141,33 +140,32 @@ public sealed partial class MainView : UserControl
         var text = Strip(BoldButton, ItalicButton, UnderlineButton, StrikeButton, fontColor, fill, borders);
 
         // Ausrichtung
-        AlignLeftButton = Ui.Toggle(MaterialIconKind.FormatAlignLeft, "Linksbündig", () => OnHAlign("Left"));
-        AlignCenterButton = Ui.Toggle(MaterialIconKind.FormatAlignCenter, "Zentriert", () => OnHAlign("Center"));
-        AlignRightButton = Ui.Toggle(MaterialIconKind.FormatAlignRight, "Rechtsbündig", () => OnHAlign("Right"));
-        AlignTopButton = Ui.Toggle(MaterialIconKind.FormatAlignTop, "Oben ausrichten", () => OnVAlign("Top"));
+        AlignLeftButton = UiKit.Toggle(MaterialIconKind.FormatAlignLeft, "Linksbündig", () => OnHAlign("Left"));
+        AlignCenterButton = UiKit.Toggle(MaterialIconKind.FormatAlignCenter, "Zentriert", () => OnHAlign("Center"));
+        AlignRightButton = UiKit.Toggle(MaterialIconKind.FormatAlignRight, "Rechtsbündig", () => OnHAlign("Right"));
+        AlignTopButton = UiKit.Toggle(MaterialIconKind.FormatAlignTop, "Oben ausrichten", () => OnVAlign("Top"));
         // Vertical middle is passed as "Center", the same word the horizontal centre button uses,
         // but to a different handler.
-        AlignMiddleButton = Ui.Toggle(MaterialIconKind.FormatAlignMiddle, "Mittig ausrichten", () => OnVAlign("Center"));
-        AlignBottomButton = Ui.Toggle(MaterialIconKind.FormatAlignBottom, "Unten ausrichten", () => OnVAlign("Bottom"));
-        WrapButton = Ui.Toggle(MaterialIconKind.Wrap, "Zeilenumbruch", OnWrap);
+        AlignMiddleButton = UiKit.Toggle(MaterialIconKind.FormatAlignMiddle, "Mittig ausrichten", () => OnVAlign("Center"));
+        AlignBottomButton = UiKit.Toggle(MaterialIconKind.FormatAlignBottom, "Unten ausrichten", () => OnVAlign("Bottom"));
+        WrapButton = UiKit.Toggle(MaterialIconKind.Wrap, "Zeilenumbruch", OnWrap);
         var merge = Menu(MaterialIconKind.TableMergeCells, "Verbinden", null,
             ("Verbinden und zentrieren", () => MergeAsync(center: true)),
             ("Zellen verbinden", () => MergeAsync(center: false)),
             ("Zellverbund aufheben", OnUnmerge));
         var align = Strip(
             AlignLeftButton, AlignCenterButton, AlignRightButton, AlignTopButton, AlignMiddleButton, AlignBottomButton, WrapButton, merge,
-            Ui.Tool(MaterialIconKind.FormatIndentDecrease, "Einzug verkleinern", OnIndentDecrease),
-            Ui.Tool(MaterialIconKind.FormatIndentIncrease, "Einzug vergrößern", OnIndentIncrease));
+            UiKit.Tool(MaterialIconKind.FormatIndentDecrease, "Einzug verkleinern", OnIndentDecrease),
+            UiKit.Tool(MaterialIconKind.FormatIndentIncrease, "Einzug vergrößern", OnIndentIncrease));
 
         // Zahlen
         var number = Strip();
         if (!_compact)
         {
             NumberFormatBox = new ComboBox { Width = 150, VerticalAlignment = VerticalAlignment.Center };
-            var fmts = Core.NumberFormats.Presets.Cast<object>().ToList();
+            var fmts = Core.NumberFormats.Presets.ToList();
             // This extra last entry stands for the custom format. Its id -2 and empty format code
-            // set it apart from the presets. Cast<object> above lets the list hold it beside the
-            // preset items.
+            // set it apart from the presets.
             fmts.Add(new Core.NumberFormatPreset("Benutzerdefiniert …", -2, ""));
             NumberFormatBox.ItemsSource = fmts;
             ToolTip.SetTip(NumberFormatBox, "Zahlenformat");
@@ -177,13 +175,12 @@ public sealed partial class MainView : UserControl
         }
         else
         {
-            NumberFormatBox = null!;
+            NumberFormatBox = null;
             var numberMenu = new System.Collections.Generic.List<(string, Action?)>();
             foreach (var fmt in Core.NumberFormats.Presets)
             {
                 // Each menu action captures its own preset.
-                var f = fmt;
-                numberMenu.Add((f.Name, () => ApplyPreset(f)));
+                numberMenu.Add((fmt.Name, () => ApplyPreset(fmt)));
             }
             numberMenu.Add(("-", null));
             // This is the compact counterpart of the custom entry and opens the format dialog
@@ -193,13 +190,13 @@ public sealed partial class MainView : UserControl
         }
         // This format code is fixed to euro, with grouping and two decimals, whatever the system
         // currency is.
-        number.Children.Add(Ui.Tool(MaterialIconKind.CurrencyUsd, "Währung", () => ApplyStyle(s => s.NumberFormat.Format = "#,##0.00 \"€\"", "Währung")));
+        number.Children.Add(UiKit.Tool(MaterialIconKind.CurrencyUsd, "Währung", () => ApplyStyle(s => s.NumberFormat.Format = "#,##0.00 \"€\"", "Währung")));
         // Built-in number format 9 is the whole-percent format, so 0.256 displays as 26%.
-        number.Children.Add(Ui.Tool(MaterialIconKind.Percent, "Prozent", () => ApplyStyle(s => s.NumberFormat.NumberFormatId = 9, "Prozent")));
+        number.Children.Add(UiKit.Tool(MaterialIconKind.Percent, "Prozent", () => ApplyStyle(s => s.NumberFormat.NumberFormatId = 9, "Prozent")));
         // Built-in number format 4 is "#,##0.00", so 1234.5 displays grouped with two decimals.
-        number.Children.Add(Ui.TextTool("000", "1000er-Trennzeichen", () => ApplyStyle(s => s.NumberFormat.NumberFormatId = 4, "1000er-Trennzeichen"), 12, FontWeight.SemiBold));
-        number.Children.Add(Ui.Tool(MaterialIconKind.DecimalIncrease, "Dezimalstelle hinzufügen", () => ChangeDecimals(1)));
-        number.Children.Add(Ui.Tool(MaterialIconKind.DecimalDecrease, "Dezimalstelle entfernen", () => ChangeDecimals(-1)));
+        number.Children.Add(UiKit.TextTool("000", "1000er-Trennzeichen", () => ApplyStyle(s => s.NumberFormat.NumberFormatId = 4, "1000er-Trennzeichen"), 12, FontWeight.SemiBold));
+        number.Children.Add(UiKit.Tool(MaterialIconKind.DecimalIncrease, "Dezimalstelle hinzufügen", () => ChangeDecimals(1)));
+        number.Children.Add(UiKit.Tool(MaterialIconKind.DecimalDecrease, "Dezimalstelle entfernen", () => ChangeDecimals(-1)));
 
         var structure = Strip(
             Menu(MaterialIconKind.TablePlus, "Einfügen", _compact ? null : "Einfügen",
@@ -257,8 +254,8 @@ public sealed partial class MainView : UserControl
         // tooltips.
         var expanded = !_compact;
         var functions = Strip(
-            Ui.Tool(MaterialIconKind.Function, "Formel beginnen", OnInsertFunction, expanded ? "Funktion" : null),
-            Ui.Tool(MaterialIconKind.Sigma, "AutoSumme (Alt+=)", () => InsertAggregate("SUM"), expanded ? "Summe" : null),
+            UiKit.Tool(MaterialIconKind.Function, "Formel beginnen", OnInsertFunction, expanded ? "Funktion" : null),
+            UiKit.Tool(MaterialIconKind.Sigma, "AutoSumme (Alt+=)", () => InsertAggregate("SUM"), expanded ? "Summe" : null),
             Menu(MaterialIconKind.FunctionVariant, "Weitere Funktionen", expanded ? "Weitere" : null,
                 ("Mittelwert", () => InsertAggregate("AVERAGE")),
                 ("Anzahl", () => InsertAggregate("COUNT")),
@@ -266,18 +263,18 @@ public sealed partial class MainView : UserControl
                 ("Minimum", () => InsertAggregate("MIN"))));
 
         var dates = Strip(
-            Ui.Tool(MaterialIconKind.CalendarToday, "Aktuelles Datum (Strg+.)", () => InsertNow(false), expanded ? "Datum" : null),
-            Ui.Tool(MaterialIconKind.ClockOutline, "Aktuelle Uhrzeit (Strg+Umschalt+.)", () => InsertNow(true), expanded ? "Uhrzeit" : null));
+            UiKit.Tool(MaterialIconKind.CalendarToday, "Aktuelles Datum (Strg+.)", () => InsertNow(false), expanded ? "Datum" : null),
+            UiKit.Tool(MaterialIconKind.ClockOutline, "Aktuelle Uhrzeit (Strg+Umschalt+.)", () => InsertNow(true), expanded ? "Uhrzeit" : null));
 
         var notes = Strip(
-            Ui.Tool(MaterialIconKind.CommentPlusOutline, "Kommentar einfügen/bearbeiten (Umschalt+F2)", () => OnEditCommentAsync(), expanded ? "Kommentar" : null),
-            Ui.Tool(MaterialIconKind.CommentRemoveOutline, "Kommentar löschen", OnDeleteComment));
+            UiKit.Tool(MaterialIconKind.CommentPlusOutline, "Kommentar einfügen/bearbeiten (Umschalt+F2)", () => OnEditCommentAsync(), expanded ? "Kommentar" : null),
+            UiKit.Tool(MaterialIconKind.CommentRemoveOutline, "Kommentar löschen", OnDeleteComment));
 
         // Zeilen, Spalten, Blatt
         var structure = Strip(
-            Ui.Tool(MaterialIconKind.TableRowPlusBefore, "Zeilen oberhalb einfügen (Strg++)", OnInsertRows, expanded ? "Zeilen" : null),
-            Ui.Tool(MaterialIconKind.TableColumnPlusBefore, "Spalten links einfügen", OnInsertColumns, expanded ? "Spalten" : null),
-            Ui.Tool(MaterialIconKind.TablePlus, "Neues Tabellenblatt (Umschalt+F11)", OnAddSheet, expanded ? "Blatt" : null));
+            UiKit.Tool(MaterialIconKind.TableRowPlusBefore, "Zeilen oberhalb einfügen (Strg++)", OnInsertRows, expanded ? "Zeilen" : null),
+            UiKit.Tool(MaterialIconKind.TableColumnPlusBefore, "Spalten links einfügen", OnInsertColumns, expanded ? "Spalten" : null),
+            UiKit.Tool(MaterialIconKind.TablePlus, "Neues Tabellenblatt (Umschalt+F11)", OnAddSheet, expanded ? "Blatt" : null));
 
         return Ribbon(functions, dates, notes, structure);
     }

@@ -29,31 +29,31 @@ public sealed partial class MainView
     private Control BuildDataTab()
     {
         // In compact mode the tools get no text label and show only icon and tooltip.
-        bool text = !_compact;
+        bool expanded = !_compact;
 
         StackPanel sort = Strip(
             UiKit.Tool(MaterialIconKind.SortAscending, "Aufsteigend sortieren (nach aktiver Spalte)", () => Sort(true),
-                text ? "A → Z" : null),
+                expanded ? "A → Z" : null),
             UiKit.Tool(MaterialIconKind.SortDescending, "Absteigend sortieren (nach aktiver Spalte)", () => Sort(false),
-                text ? "Z → A" : null));
+                expanded ? "Z → A" : null));
 
         StackPanel fill = Strip(
-            UiKit.Tool(MaterialIconKind.ArrowDownBold, "Nach unten ausfüllen (Strg+D)", OnFillDown, text ? "Unten" : null),
-            UiKit.Tool(MaterialIconKind.ArrowRightBold, "Nach rechts ausfüllen (Strg+R)", OnFillRight, text ? "Rechts" : null));
+            UiKit.Tool(MaterialIconKind.ArrowDownBold, "Nach unten ausfüllen (Strg+D)", OnFillDown, expanded ? "Unten" : null),
+            UiKit.Tool(MaterialIconKind.ArrowRightBold, "Nach rechts ausfüllen (Strg+R)", OnFillRight, expanded ? "Rechts" : null));
 
         StackPanel recalc = Strip(
-            UiKit.Tool(MaterialIconKind.Refresh, "Alle Formeln neu berechnen (F9)", OnRecalculate, text ? "Neu berechnen" : null));
+            UiKit.Tool(MaterialIconKind.Refresh, "Alle Formeln neu berechnen (F9)", OnRecalculate, expanded ? "Neu berechnen" : null));
 
         StackPanel csv = Strip(
             UiKit.Tool(MaterialIconKind.FileDelimited, "CSV-Datei als neue Mappe öffnen",
-                () => OpenAsync(csvOnly: true), text ? "CSV öffnen" : null),
+                () => OpenAsync(csvOnly: true), expanded ? "CSV öffnen" : null),
             UiKit.Tool(MaterialIconKind.FileExport, "Aktuelles Blatt als CSV speichern",
-                () => ExportCsvAsync(), text ? "Als CSV" : null));
+                () => ExportCsvAsync(), expanded ? "Als CSV" : null));
 
         StackPanel find = Strip(
-            UiKit.Tool(MaterialIconKind.Magnify, "Suchen (Strg+F)", () => ShowFind(false), text ? "Suchen" : null),
-            UiKit.Tool(MaterialIconKind.FindReplace, "Ersetzen (Strg+H)", () => ShowFind(true), text ? "Ersetzen" : null),
-            UiKit.Tool(MaterialIconKind.MapSearchOutline, "Gehe zu (Strg+G)", OnGoTo, text ? "Gehe zu" : null));
+            UiKit.Tool(MaterialIconKind.Magnify, "Suchen (Strg+F)", () => ShowFind(false), expanded ? "Suchen" : null),
+            UiKit.Tool(MaterialIconKind.FindReplace, "Ersetzen (Strg+H)", () => ShowFind(true), expanded ? "Ersetzen" : null),
+            UiKit.Tool(MaterialIconKind.MapSearchOutline, "Gehe zu (Strg+G)", OnGoTo, expanded ? "Gehe zu" : null));
 
         return Ribbon(sort, fill, recalc, csv, find);
     }
@@ -61,17 +61,17 @@ public sealed partial class MainView
     /// <summary>Band „Ansicht": Fixieren, Gitternetzlinien, Zoom, Raster, Design und Formelsprache.</summary>
     private Control BuildViewTab()
     {
-        bool text = !_compact;
+        bool expanded = !_compact;
 
-        var freeze = Menu(MaterialIconKind.PinOutline, "Fenster fixieren", text ? "Fixieren" : null,
+        var freeze = Menu(MaterialIconKind.PinOutline, "Fenster fixieren", expanded ? "Fixieren" : null,
             ("An aktiver Zelle fixieren", OnFreezeAtSelection),
             ("Oberste Zeile fixieren", OnFreezeTopRow),
             ("Erste Spalte fixieren", OnFreezeFirstColumn),
             ("-", null),
             ("Fixierung aufheben", OnUnfreeze));
 
-        GridLinesToggle = UiKit.Toggle(MaterialIconKind.BorderAll, "Gitternetzlinien", OnToggleGridLines, text ? "Gitter" : null);
-        ShowFormulasToggle = UiKit.Toggle(MaterialIconKind.FunctionVariant, "Formeln statt Ergebnisse anzeigen (Strg+#)", OnToggleShowFormulas, text ? "Formeln" : null);
+        GridLinesToggle = UiKit.Toggle(MaterialIconKind.BorderAll, "Gitternetzlinien", OnToggleGridLines, expanded ? "Gitter" : null);
+        ShowFormulasToggle = UiKit.Toggle(MaterialIconKind.FunctionVariant, "Formeln statt Ergebnisse anzeigen (Strg+#)", OnToggleShowFormulas, expanded ? "Formeln" : null);
 
         StackPanel grid = Strip(freeze, GridLinesToggle, ShowFormulasToggle);
 
@@ -81,13 +81,13 @@ public sealed partial class MainView
             UiKit.TextTool("100 %", "Zoom 100 %", () => GridView.SetZoom(1.0), 13),
             UiKit.Tool(MaterialIconKind.Plus, "Vergrößern", () => GridView.SetZoom(GridView.Zoom + 0.1)));
 
-        GridDarkToggle = UiKit.Toggle(MaterialIconKind.GridLarge, "Dunkles Raster", () => SetGridTheme(false), text ? "Raster dunkel" : null);
-        GridPaperToggle = UiKit.Toggle(MaterialIconKind.GridOff, "Helles Raster (wie Papier)", () => SetGridTheme(true), text ? "Raster hell" : null);
+        GridDarkToggle = UiKit.Toggle(MaterialIconKind.GridLarge, "Dunkles Raster", () => SetGridTheme(false), expanded ? "Raster dunkel" : null);
+        GridPaperToggle = UiKit.Toggle(MaterialIconKind.GridOff, "Helles Raster (wie Papier)", () => SetGridTheme(true), expanded ? "Raster hell" : null);
         StackPanel grids = Strip(GridDarkToggle, GridPaperToggle);
 
         // UI-Design umschalten: Neon oder schlichter Dark Mode.
-        UiNeonToggle = UiKit.Toggle(MaterialIconKind.LightbulbOn, "Neon-Design", () => SwitchUiTheme("Neon"), text ? "Neon" : null);
-        UiDarkToggle = UiKit.Toggle(MaterialIconKind.WeatherNight, "Schlichter Dark Mode", () => SwitchUiTheme("Dark"), text ? "Dark" : null);
+        UiNeonToggle = UiKit.Toggle(MaterialIconKind.LightbulbOn, "Neon-Design", () => SwitchUiTheme("Neon"), expanded ? "Neon" : null);
+        UiDarkToggle = UiKit.Toggle(MaterialIconKind.WeatherNight, "Schlichter Dark Mode", () => SwitchUiTheme("Dark"), expanded ? "Dark" : null);
         StackPanel theme = Strip(UiNeonToggle, UiDarkToggle);
 
         // Formelsprache: Deutsch oder Englisch.
@@ -399,9 +399,8 @@ public sealed partial class MainView
             var show = new MenuItem { Header = "Einblenden", Icon = UiKit.Icon(MaterialIconKind.EyeOutline) };
             foreach (SheetModel h in hidden)
             {
-                SheetModel target = h;
                 var item = new MenuItem { Header = h.Name };
-                item.Click += (_, _) => Run(() => doc!.SetSheetHidden(target, false));
+                item.Click += (_, _) => Run(() => doc!.SetSheetHidden(h, false));
                 show.Items.Add(item);
             }
             menu.Items.Add(show);

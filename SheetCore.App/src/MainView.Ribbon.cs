@@ -215,8 +215,6 @@ public sealed partial class MainView : UserControl
         ApplyFontSize(FontSteps.LastOrDefault(s => s < cur - 0.01, Math.Max(1, cur - 1)));
     }
 
-    private static readonly double[] FontSizes = { 8, 9, 10, 11, 12, 14, 16, 18, 20, 22, 24, 26, 28, 36, 48, 72 };
-
     private void PickFill(Control target) =>
         ColorPalette.Show(target, "Keine Füllung", c =>
         {
@@ -324,12 +322,10 @@ public sealed partial class MainView : UserControl
             await ShowError("Ganze Zeilen oder Spalten können nicht verbunden werden. Bitte einen Zellbereich markieren.");
             return;
         }
-        // The confirmation appears only if data would be lost. warn is true only when the user
-        // declined.
-        bool warn = doc.MergeWouldLoseData(sheet, sel)
-                    && !await Confirm("Zellen verbinden",
-                        "Beim Verbinden bleibt nur der Wert der Zelle links oben erhalten. Fortfahren?");
-        if (warn) return;
+        // The confirmation appears only if data would be lost.
+        if (doc.MergeWouldLoseData(sheet, sel)
+            && !await Confirm("Zellen verbinden",
+                "Beim Verbinden bleibt nur der Wert der Zelle links oben erhalten. Fortfahren?")) return;
         Run(() => doc.MergeCells(sheet, sel, center));
         // The selection grows to cover any merged areas it touches.
         GridView.SelectRange(sheet.ExpandToMerges(sel));

@@ -282,7 +282,7 @@ public sealed partial class MainView : UserControl
         SetStatus("Gehe zu: Adresse im Namenfeld eingeben und Enter drücken.");
     }
 
-    // === Ansicht: Ausfrieren (Fenster fixieren), Gitter ein/aus (N3) ===
+    // === Ansicht: Ausfrieren (Fenster fixieren), Gitter ein/aus ===
 
     private void OnFreezeAtSelection()
     {
@@ -335,7 +335,7 @@ public sealed partial class MainView : UserControl
         UpdateViewToggles();
     }
 
-    // === Ansicht: UI-Theme Neon / Dunkel (M5b) ===
+    // === Ansicht: UI-Theme Neon / Dunkel ===
 
     private void SwitchUiTheme(string theme)
     {
@@ -351,7 +351,7 @@ public sealed partial class MainView : UserControl
         UpdateEditState();
     }
 
-    // === Formelsprache Deutsch/Englisch (N6b) ===
+    // === Formelsprache Deutsch/Englisch ===
 
     private void SetFormulaLanguage(bool german)
     {
@@ -378,7 +378,7 @@ public sealed partial class MainView : UserControl
         UpdateViewToggles();
     }
 
-    // === Kontextmenu im Zellbereich (M7c) ===
+    // === Kontextmenu im Zellbereich ===
 
     private void OnGridContextMenu(object? sender, SheetCore.App.Controls.GridContextMenuEventArgs e)
     {

@@ -123,12 +123,12 @@ public sealed class FormatCellsPanel : UserControl
                 // Preferred = the built-in id the user clicked if its text still matches.
                 // Falls back to canonical ids.
                 var picked = _categories.SelectedItem as NumberFormatPreset;
-                var pickedTag = picked?.Id ?? -1;
+                var pickedId = picked?.Id ?? -1;
                 // A clicked preset with an empty Code stands for a built-in id. That id is kept
                 // only if the box still shows exactly that id's code text.
-                if (pickedTag >= 0 && picked!.Code.Length == 0 &&
-                    code == NumberFormats.BuiltInFormatCode(pickedTag))
-                    changes.Add(s => s.NumberFormat.NumberFormatId = pickedTag);
+                if (pickedId >= 0 && picked!.Code.Length == 0 &&
+                    code == NumberFormats.BuiltInFormatCode(pickedId))
+                    changes.Add(s => s.NumberFormat.NumberFormatId = pickedId);
                 else if (builtIn >= 0 && builtIn != 14 && builtIn != 22)
                     changes.Add(s => s.NumberFormat.NumberFormatId = builtIn);
                 else
@@ -241,7 +241,7 @@ public sealed class FormatCellsPanel : UserControl
         // Select the preset matching the cell's effective code (else the custom entry)
         // and load the cell's actual code.
         var current = _initial.EffectiveNumberFormat;
-        _code.Text = NumberFormats.IsGeneral(current) ? "General" : current;
+        _code.Text = NumberFormats.IsGeneral(current) ? NumberFormats.General : current;
         // A preset with its own code matches by text. A code-less preset matches by id, but only
         // when the cell carries no custom format string.
         var exact = NumberFormats.Presets
@@ -454,7 +454,7 @@ public sealed class FormatCellsPanel : UserControl
         {
             _fillChanged = true;
             _fillColor = c is { } rgb ? XLColor.FromArgb(rgb.R, rgb.G, rgb.B) : null;
-            SetSwatch(_fillSwatch, c is { } co ? (uint)(0xFF000000 | co.R << 16 | co.G << 8 | co.B) : (uint?)null);
+            SetSwatch(_fillSwatch, c is { } co ? (uint)(0xFF000000 | co.R << 16 | co.G << 8 | co.B) : null);
         }, _large);
         var row = new StackPanel { Orientation = Orientation.Horizontal, Children = { _fillSwatch, pick } };
         var form = Form(("Hintergrundfarbe", row));

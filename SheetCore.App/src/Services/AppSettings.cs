@@ -53,7 +53,7 @@ public static class AppPaths
         string fallback = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SheetCore");
         AdoptLegacy(Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PeldevioSheet"),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), LegacyData.OldName),
             fallback);
         Ensure(fallback);
         return fallback;

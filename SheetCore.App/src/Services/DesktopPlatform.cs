@@ -19,12 +19,12 @@ public class DesktopPlatform : IPlatform
             // An empty XDG_CONFIG_HOME counts as unset, so the XDG default of ~/.config is used
             // instead.
             var xdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            var appData = !string.IsNullOrEmpty(xdg)
+            var configHome = !string.IsNullOrEmpty(xdg)
                 ? xdg
                 : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config");
             // Every read runs the one-time move, so the folder under the old name is adopted
             // before anything touches the new path.
-            return LegacyData.Adopt(Path.Combine(appData, "PeldevioSheet"), Path.Combine(appData, "SheetCore"));
+            return LegacyData.Adopt(Path.Combine(configHome, LegacyData.OldName), Path.Combine(configHome, "SheetCore"));
         }
     }
 
