@@ -414,8 +414,7 @@ public partial class MainWindow : Window
                 Width = 210,
                 HorizontalContentAlignment = HorizontalAlignment.Left,
             };
-            string p = path;
-            btn.Click += (_, _) => OpenPath(p, showErrors: true);
+            btn.Click += (_, _) => OpenPath(path, showErrors: true);
             RecentPanel.Children.Add(btn);
         }
     }
@@ -427,8 +426,8 @@ public partial class MainWindow : Window
         // is tried and may fail with an error.
         string file = files.FirstOrDefault(f =>
         {
-            string ext2 = System.IO.Path.GetExtension(f).ToLowerInvariant();
-            return ext2 is ".xlsx" or ".xlsm" or ".xltx" or ".csv" or ".txt";
+            string ext = System.IO.Path.GetExtension(f).ToLowerInvariant();
+            return ext is ".xlsx" or ".xlsm" or ".xltx" or ".csv" or ".txt";
         }) ?? files[0];
         // The open is queued on the dispatcher, so confirmation and error dialogs appear after the
         // drop handler has returned rather than inside the drag-and-drop call.
@@ -1608,7 +1607,7 @@ public partial class MainWindow : Window
         // selection also come back. Example: selecting row 5 unhides rows 4 to 6.
         if (sel.RowCount == 1 && r1 > 1) r1--;
         // 1048576 is the sheet's last row, so the widened range stays on the sheet.
-        Run(() => doc.SetRowsHidden(sheet, r1, Math.Min(r2 + 1, 1048576), false));
+        Run(() => doc.SetRowsHidden(sheet, r1, Math.Min(r2 + 1, A1.MaxRows), false));
     }
 
     private void OnHideColumns(object sender, RoutedEventArgs e)
@@ -1627,7 +1626,7 @@ public partial class MainWindow : Window
         int c2 = sel.IsFullRows ? Math.Max(1, sheet.UsedBounds?.Col2 ?? 1) : sel.Col2;
         // Same one-column widening as for rows. The bound 16384 is the sheet's last column.
         if (sel.ColCount == 1 && c1 > 1) c1--;
-        Run(() => doc.SetColumnsHidden(sheet, c1, Math.Min(c2 + 1, 16384), false));
+        Run(() => doc.SetColumnsHidden(sheet, c1, Math.Min(c2 + 1, A1.MaxCols), false));
     }
 
     // ---------------------------------------------------------------------
@@ -1686,7 +1685,7 @@ public partial class MainWindow : Window
         // Multi-cell selection: the totals go into the row below it, and nothing happens when the
         // selection already ends on the last sheet row.
         int targetRow = sel.Row2 + 1;
-        if (targetRow > 1048576) return;
+        if (targetRow > A1.MaxRows) return;
         // The formula is built for the first selected column and written across the whole target
         // row.
         string first = $"{function}({A1.Format(sel.Row1, sel.Col1)}:{A1.Format(sel.Row2, sel.Col1)})";
@@ -2217,7 +2216,7 @@ public partial class MainWindow : Window
 
         AddItem("Einfügen", () => AddSheet(_doc!.Sheets.IndexOf(sheet)), "\uE710");
         AddItem("Umbenennen …", () => RenameSheet(sheet), "\uE8AC");
-        AddItem("Duplizieren", () => Run(() => SwitchToSheet(_doc!.DuplicateSheet(sheet))), "\uE8C8");
+        AddItem("Duplizieren", () => Run(() => SwitchToSheet(_doc!.CopySheet(sheet))), "\uE8C8");
         AddItem("Löschen …", () => DeleteSheet(sheet), "\uE74D", _doc!.CanDeleteSheet(sheet));
         menu.Items.Add(new Separator());
 
@@ -2255,7 +2254,7 @@ public partial class MainWindow : Window
                     Background = new SolidColorBrush(Color.FromRgb((byte)(value >> 16), (byte)(value >> 8), (byte)value)),
                 };
             }
-            item.Click += (_, _) => Run(() => _doc!.SetTabColor(sheet, argb));
+            item.Click += (_, _) => Run(() => _doc!.SetSheetTabColor(sheet, argb));
             colorMenu.Items.Add(item);
         }
         menu.Items.Add(colorMenu);

@@ -4,7 +4,7 @@ using SheetCore.Services;
 namespace SheetCore.Controls;
 
 /// <summary>
-/// Visual appearance of <see cref="SheetControl"/>. Brushes are
+/// Visual appearance of <see cref="SpreadsheetView"/>. Brushes are
 /// created once and frozen so that rendering
 /// reuses them instead of allocating per cell.
 /// </summary>

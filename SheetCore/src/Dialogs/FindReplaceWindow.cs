@@ -20,7 +20,7 @@ public sealed class FindReplaceWindow : NeonWindow
     private readonly CheckBox _inFormulas;
     private readonly CheckBox _allSheets;
     private readonly TextBlock _status;
-    private readonly FrameworkElement _replaceRow;
+    private readonly FrameworkElement _replaceLabel;
     private readonly StackPanel _replaceButtons;
 
     public FindReplaceWindow(MainWindow main)
@@ -41,7 +41,7 @@ public sealed class FindReplaceWindow : NeonWindow
         _find = new TextBox { Margin = new Thickness(0, 0, 0, 8) };
         _replace = new TextBox { Margin = new Thickness(0, 0, 0, 8) };
         AddRow(grid, 0, "Suchen nach:", _find);
-        _replaceRow = AddRow(grid, 1, "Ersetzen durch:", _replace);
+        _replaceLabel = AddRow(grid, 1, "Ersetzen durch:", _replace);
 
         var options = new WrapPanel { Margin = new Thickness(0, 4, 0, 4) };
         _matchCase = new CheckBox { Content = "Groß-/Kleinschreibung", Margin = new Thickness(0, 0, 16, 6) };
@@ -108,8 +108,8 @@ public sealed class FindReplaceWindow : NeonWindow
     /// <summary>Modus wählen (Suchen / Ersetzen), ggf. Suchbegriff übernehmen.</summary>
     public void ShowMode(bool replace, string? initialText)
     {
-        // _replaceRow is only the label from AddRow, so the text box must be hidden separately.
-        _replaceRow.Visibility = replace ? Visibility.Visible : Visibility.Collapsed;
+        // _replaceLabel is only the label from AddRow, so the text box must be hidden separately.
+        _replaceLabel.Visibility = replace ? Visibility.Visible : Visibility.Collapsed;
         _replace.Visibility = replace ? Visibility.Visible : Visibility.Collapsed;
         _replaceButtons.Visibility = replace ? Visibility.Visible : Visibility.Collapsed;
         Title = replace ? "Suchen und Ersetzen" : "Suchen";
@@ -184,10 +184,10 @@ public sealed class FindReplaceWindow : NeonWindow
         }
         // Aggregate without a seed throws on an empty sequence, so the zero-count return above
         // must stay before it.
-        var band = results.Select(r => CellRange.Single(r.Pos)).Aggregate((a, b) => a.Union(b));
+        var bbox = results.Select(r => CellRange.Single(r.Pos)).Aggregate((a, b) => a.Union(b));
         // The first match becomes the anchor and active cell of the marked range.
-        view.SelectRange(band, anchor: results[0].Pos);
-        _status.Text = $"{results.Count} Treffer auf „{view.Sheet.Name}“ (Bereich {band} markiert).";
+        view.SelectRange(bbox, anchor: results[0].Pos);
+        _status.Text = $"{results.Count} Treffer auf „{view.Sheet.Name}“ (Bereich {bbox} markiert).";
     }
 
     private void ReplaceOne()

@@ -283,7 +283,7 @@ public sealed class FormatCellsDialog : NeonWindow
         _categories.Items.Add(new NumberFormatPreset("Benutzerdefiniert", -1, ""));
 
         var current = _initial.EffectiveNumberFormat;
-        _code.Text = NumberFormats.IsGeneral(current) ? "General" : current;
+        _code.Text = NumberFormats.IsGeneral(current) ? NumberFormats.General : current;
         // Presets with their own code match on code text. Presets without one match by ID, but
         // only when the cell has no explicit format string.
         var curPreset = NumberFormats.Presets.FirstOrDefault(p =>

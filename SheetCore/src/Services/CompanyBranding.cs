@@ -66,20 +66,20 @@ public static class CompanyBranding
         // building the map, because theme is modified in place below.
         var probe = new ResourceDictionary { Source = source };
         var map = PaletteMap(source, probe);
-        var vorher = new List<object>(); // Farb-Schlüssel (in-Platz-Tausch nach der Iteration)
+        var colorKeys = new List<object>(); // Farb-Schlüssel (in-Platz-Tausch nach der Iteration)
         // Compares by identity, so a brush shared by several keys or drawings is mapped only once;
         // mapping it twice could shift an already mapped color again.
-        var bearbeitet = new HashSet<object>(ReferenceEqualityComparer.Instance);
+        var done = new HashSet<object>(ReferenceEqualityComparer.Instance);
         foreach (object key in probe.Keys.Cast<object>().ToList())
         {
-            object sonde = probe[key];
-            if (sonde is Color)
-                vorher.Add(key);
-            else if (sonde is Brush or DropShadowEffect)
-                Recolor(theme[key], map, bearbeitet);
+            object probeValue = probe[key];
+            if (probeValue is Color)
+                colorKeys.Add(key);
+            else if (probeValue is Brush or DropShadowEffect)
+                Recolor(theme[key], map, done);
         }
 
-        foreach (object key in vorher)
+        foreach (object key in colorKeys)
         {
             object value = theme[key];
             if (value is Color color)
@@ -161,7 +161,7 @@ public static class CompanyBranding
             // replaced here; the cache takes effect at the next Initialize.
             if (cached != null && cached.Version >= feed.Version)
                 return cached.Version;
-            byte[] data = await Http.GetByteArrayAsync(feed.PackUrl, ct);
+            byte[] data = await Http.GetByteArrayAsync(feed.Pack, ct);
             // The cheap size check runs before hashing. ToHexString yields upper case, hence the
             // case-insensitive compare.
             if (data.Length != feed.Size || !Convert.ToHexString(SHA256.HashData(data))
@@ -223,7 +223,7 @@ public static class CompanyBranding
             if (Maps.TryGetValue(source, out var cached))
                 return cached;
             probe ??= new ResourceDictionary { Source = source };
-            var merkzeug = new Dictionary<string, uint>();
+            var basePalette = new Dictionary<string, uint>();
             foreach (string key in probe.Keys.OfType<string>())
             {
                 // Only string keys ending in exactly "Color" (ordinal, case-sensitive) whose value
@@ -231,9 +231,9 @@ public static class CompanyBranding
                 if (!key.EndsWith("Color", StringComparison.Ordinal))
                     continue;
                 if (probe[key] is Color c)
-                    merkzeug[key] = ToArgb(c);
+                    basePalette[key] = ToArgb(c);
             }
-            var map = CompanyTheme.BuildMap(merkzeug, Theme?.Colors ?? new Dictionary<string, uint>());
+            var map = CompanyTheme.BuildMap(basePalette, Theme?.Colors ?? new Dictionary<string, uint>());
             Maps[source] = map;
             return map;
         }
@@ -279,8 +279,8 @@ public static class CompanyBranding
     /// Fehlerhafte Pakete liefern null.</summary>
     private static CompanyThemeData ReadPack(byte[] data)
     {
-        // 40 << 20 is 41,943,040 bytes, checked before the archive is opened.
-        if (data.Length > 40 << 20) // das gesamte Paket
+        // The size limit is checked before the archive is opened.
+        if (data.Length > CompanyTheme.MaxPackSize) // das gesamte Paket
             return null;
         try
         {
